@@ -1,0 +1,244 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Avalonia.VisualTree;
+using ThreadWeaver.App.Ui;
+using ThreadWeaver.App.ViewModels;
+
+namespace ThreadWeaver.App.Views;
+
+public partial class MainWindow : Window
+{
+    private async void OnCopyClick(object? sender, RoutedEventArgs e)
+    {
+        // Both the message and the account must resolve, or the click does nothing. The account is
+        // read from the Tag of the ContextMenu that hosts this item, so a menu without a
+        // MailAccount Tag silently disables copying.
+        if (sender is MenuItem { DataContext: ThreadWeaver.App.ViewModels.MessageViewModel m } mi
+            && mi.FindAncestorOfType<ContextMenu>()?.Tag is ThreadWeaver.App.ViewModels.MailAccount a)
+            await Copy.Execute(a, m, whole: false, include: false, siblings: false);
+    }
+    /// <summary>
+    /// Same lookup as OnCopyClick; the only difference is whole: true, which asks Copy.Execute for
+    /// the whole email rather than the single message.
+    /// </summary>
+    private async void OnCopyAllClick(object? sender, RoutedEventArgs e)
+    {
+        if (sender is MenuItem { DataContext: ThreadWeaver.App.ViewModels.MessageViewModel m } mi
+            && mi.FindAncestorOfType<ContextMenu>()?.Tag is ThreadWeaver.App.ViewModels.MailAccount a)
+            await Copy.Execute(a, m, whole: true, include: false, siblings: false);
+    }
+
+    // Layout of a single message in the conversation: sender label, attachments,
+    // the bubble with its context menu, the status line and any error text.
+    private Control BuildMessageItem()
+    {
+        var root = new StackPanel
+        {
+            [!Layoutable.HorizontalAlignmentProperty] = new Binding("Alignment"),
+            MaxWidth = 660,
+            Margin = new Thickness(0, 6, 0, 6),
+        };
+
+        var meLabel = new TextBlock
+        {
+            Classes = { "label" },
+            [!TextBlock.TextProperty] = new Binding("SenderName"),
+            [!Visual.IsVisibleProperty] = new Binding("IsMe"),
+        };
+        // Bound through a resource observable rather than set once, so the label colour follows a
+        // theme or resource change while the item is alive.
+        meLabel.Bind(TextBlock.ForegroundProperty, meLabel.GetResourceObservable("TwMeLabel"));
+
+        // Both labels sit in one Panel and overlap; IsMe and IsOther decide which one shows. The
+        // own-sender label takes its colour from a resource, the other from the per-message
+        // SenderBrush.
+        root.Children.Add(new Panel
+        {
+            [!Layoutable.HorizontalAlignmentProperty] = new Binding("Alignment"),
+            Margin = new Thickness(4, 0, 4, 5),
+            Children =
+            {
+                meLabel,
+                new TextBlock
+                {
+                    Classes = { "label" },
+                    [!TextBlock.TextProperty] = new Binding("SenderName"),
+                    [!TextBlock.ForegroundProperty] = new Binding("SenderBrush"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsOther"),
+                },
+            },
+        });
+
+        var paperclip = new PathIcon
+        {
+            Data = this.FindResource("IconPaperclip") as Geometry,
+            Width = 17,
+            Height = 17,
+            [!ToolTip.TipProperty] = new Binding("AttachmentsTip"),
+            HorizontalAlignment = HorizontalAlignment.Center,
+        };
+        // Same as the sender label: the muted foreground tracks resource changes instead of being
+        // captured at build time.
+        paperclip.Bind(TemplatedControl.ForegroundProperty, paperclip.GetResourceObservable("TwTextMuted"));
+
+        // AttachmentDock places the attachment column on either side of the bubble inside the
+        // DockPanel below. MaxWidth 170 keeps long file names from squeezing the 660-wide message.
+        var attachments = new StackPanel
+        {
+            [!DockPanel.DockProperty] = new Binding("AttachmentDock"),
+            [!Visual.IsVisibleProperty] = new Binding("HasAttachments"),
+            Margin = new Thickness(8, 4, 8, 4),
+            Spacing = 4,
+            VerticalAlignment = VerticalAlignment.Top,
+            MaxWidth = 170,
+            Children =
+            {
+                paperclip,
+                new ItemsControl
+                {
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("Attachments"),
+                    ItemTemplate = new FuncDataTemplate<AttachmentViewModel>((_, _) => BuildAttachmentItem()),
+                },
+            },
+        };
+
+        var copy = new MenuItem
+        {
+            Header = "Copy",
+            InputGesture = KeyGesture.Parse("Ctrl+C"),
+        };
+        // Copy and Copy whole email use Click handlers instead of a bound command because they
+        // need the account stored on the menu's Tag. The Ctrl+C gesture is only shown as a hint
+        // here; this code does not register a key binding.
+        copy.Click += OnCopyClick;
+
+        var copyAll = new MenuItem
+        {
+            Header = "Copy whole email",
+        };
+        copyAll.Click += OnCopyAllClick;
+
+        // IsEnabled is bound separately from the command, so CanSplit alone decides whether the
+        // item is greyed out.
+        var split = new MenuItem
+        {
+            Header = "Start a new conversation from here",
+            [!MenuItem.CommandProperty] = new Binding("SplitCommand"),
+            [!InputElement.IsEnabledProperty] = new Binding("CanSplit"),
+            Icon = new PathIcon
+            {
+                Data = this.FindResource("IconSplit") as Geometry,
+                Width = 14,
+                Height = 14,
+            },
+        };
+        ToolTip.SetTip(split, "This email and everything after it become a separate conversation");
+
+        var bubble = new Border
+        {
+            Classes = { "bubble" },
+            [!ToolTip.TipProperty] = new Binding("DateTooltip"),
+            ContextMenu = new ContextMenu
+            {
+                Items = { copy, copyAll, new Separator(), split },
+            },
+            Child = new SelectableTextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding("Body"),
+                TextWrapping = TextWrapping.Wrap,
+                FontSize = 14,
+                LineHeight = 21,
+            },
+        };
+        // Adds the "me" style class while IsMe is true and removes it otherwise, which lets styles
+        // restyle the user's own bubbles.
+        bubble.BindClass("me", new Binding("IsMe"), null);
+
+        // Attachments must come before the bubble: a DockPanel docks children in order and gives
+        // the last one the remaining space.
+        root.Children.Add(new DockPanel
+        {
+            [!Layoutable.HorizontalAlignmentProperty] = new Binding("Alignment"),
+            Children = { attachments, bubble },
+        });
+
+        var viewOriginal = new Button
+        {
+            Classes = { "link" },
+            [!Button.CommandProperty] = new Binding("ViewOriginalCommand"),
+            [!Visual.IsVisibleProperty] = new Binding("HasOriginal"),
+            Content = new TextBlock { Text = "View original" },
+        };
+        ToolTip.SetTip(viewOriginal, "Open the full original email");
+
+        root.Children.Add(new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 10,
+            [!Layoutable.HorizontalAlignmentProperty] = new Binding("Alignment"),
+            Margin = new Thickness(6, 4, 6, 0),
+            Children =
+            {
+                new TextBlock
+                {
+                    [!TextBlock.TextProperty] = new Binding("TimeLabel"),
+                    Classes = { "muted" },
+                    FontSize = 11.5,
+                    VerticalAlignment = VerticalAlignment.Center,
+                },
+                new Button
+                {
+                    Classes = { "link" },
+                    [!Button.CommandProperty] = new Binding("DownloadFullCommand"),
+                    [!Visual.IsVisibleProperty] = new Binding("CanDownloadFull"),
+                    Content = new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        Spacing = 4,
+                        Children =
+                        {
+                            new PathIcon
+                            {
+                                Data = this.FindResource("IconDownload") as Geometry,
+                                Width = 11,
+                                Height = 11,
+                            },
+                            new TextBlock { Text = "Download full message" },
+                        },
+                    },
+                },
+                new TextBlock
+                {
+                    Text = "Downloading…",
+                    Classes = { "muted" },
+                    FontSize = 11.5,
+                    [!Visual.IsVisibleProperty] = new Binding("IsDownloading"),
+                },
+                viewOriginal,
+            },
+        });
+
+        // The error colour is a fixed ARGB value (alpha FF, fully opaque), so unlike the labels it
+        // does not follow the theme.
+        root.Children.Add(new TextBlock
+        {
+            [!TextBlock.TextProperty] = new Binding("ErrorText"),
+            [!Visual.IsVisibleProperty] = new Binding("HasError"),
+            Foreground = new ImmutableSolidColorBrush(0xFFE5484D),
+            FontSize = 11.5,
+            TextWrapping = TextWrapping.Wrap,
+            [!Layoutable.HorizontalAlignmentProperty] = new Binding("Alignment"),
+            Margin = new Thickness(6, 2, 6, 0),
+        });
+
+        return root;
+    }
+}
