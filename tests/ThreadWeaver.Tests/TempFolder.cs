@@ -1,0 +1,16 @@
+namespace ThreadWeaver.Tests;
+
+/// <summary>A folder under the system temp folder, removed again on Dispose.</summary>
+public sealed class TempFolder : IDisposable
+{
+    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tw-test-" + Guid.NewGuid().ToString("N"));
+
+    public TempFolder() { Directory.CreateDirectory(Path); }
+
+    public string File(string name) => System.IO.Path.Combine(Path, name);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Path, true); } catch (IOException) { }
+    }
+}
