@@ -261,7 +261,7 @@ CREATE INDEX IF NOT EXISTS archive_log_conv ON archive_log(conv_key, batch);
                 // location.
                 bool moved = oldEntry != raw.EntryId || wasMovedOut;
                 // Never let an Inbox copy overwrite the record of having sent it.
-                bool keepSent = raw.InSentItems && !wasSent && !wasMovedOut;
+                bool keepSent = !raw.InSentItems && wasSent && !wasMovedOut;
                 if (moved && !keepSent)
                     _w.Run("UPDATE messages SET entry_id=?, store_id=?, folder_id=?, folder_path=?, in_sent=?, moved_out=0 WHERE id=?",
                         raw.EntryId ?? "", raw.StoreId ?? "", raw.FolderId, raw.FolderPath ?? "", raw.InSentItems, id);
