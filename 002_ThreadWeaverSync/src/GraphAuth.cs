@@ -81,7 +81,11 @@ public sealed class GraphAuth
         // One token cache file per client ID. Accounts signed in under different client IDs never
         // share tokens. The constructor blocks until the cache helper is ready.
         var helper = MsalCacheHelper.CreateAsync(
-            new StorageCreationPropertiesBuilder("msal-" + ClientId + ".cache", cacheFolder).Build()).GetAwaiter().GetResult();
+            new StorageCreationPropertiesBuilder("msal-" + ClientId + ".cache", cacheFolder)
+                // On Linux the cache is kept in the same keyring as the passwords (SecretStore).
+                .WithLinuxKeyring("threadweaver.msal", MsalCacheHelper.LinuxKeyRingDefaultCollection, "ThreadWeaver Microsoft sign-in",
+                    new KeyValuePair<string, string>("target", "ThreadWeaver:msal"), new KeyValuePair<string, string>("client", ClientId))
+                .Build()).GetAwaiter().GetResult();
         helper.RegisterCache(_app.UserTokenCache);
     }
 

@@ -5,6 +5,7 @@ using MailKit.Net.Imap;
 using MailKit.Search;
 using MimeKit;
 using MailStore = ThreadWeaver.Core.MailStore;
+using SearchQuery = MailKit.Search.SearchQuery;
 
 namespace ThreadWeaver.Sync;
 

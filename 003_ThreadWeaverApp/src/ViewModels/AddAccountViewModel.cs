@@ -31,7 +31,7 @@ public sealed partial class AddAccountViewModel : ObservableObject
     {
         _mail = mail;
         Kind = kind;
-        Port = _autoPort = ServerSettings.DefaultPort(kind, ServerSecurity.Tls);
+        Port = _autoPort = ServerSettings.DefaultPort(kind, ServerSecurity.SslOnConnect);
         // Index 1 is STARTTLS. It is set before SmtpPort is first assigned, so at this point
         // SmtpPort and _autoSmtpPort are both 0 and the change handler fills in a STARTTLS
         // default. The next line then sets the same default again.
@@ -110,7 +110,7 @@ public sealed partial class AddAccountViewModel : ObservableObject
     {
         2 => ServerSecurity.None,
         1 => ServerSecurity.StartTls,
-        _ => ServerSecurity.Tls,
+        _ => ServerSecurity.SslOnConnect,
     };
 
     public string Intro => IsPop3
