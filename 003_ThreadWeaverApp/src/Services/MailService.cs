@@ -126,7 +126,7 @@ public sealed class MailService : IDisposable
     /// Read a file the person has been given — an Apple Mail store or an
     /// Outlook archive — and do the whole clean-and-summarise pass over it.
     /// </summary>
-    public Task<ImportResult> ImportAsync(string path, IProgress<ImportProgress>? progress, CancellationToken cancel)
+    public Task<ImportResult> ImportAsync(string path, IProgress<ImportProgress>? progress, CancellationToken cancel = default)
         => Exclusive(() => PstImporter.IsPst(path)
             ? PstImporter.Import(Store, path, progress, cancel)
             : FileImporter.Import(Store, path, progress, cancel), cancel);
@@ -151,7 +151,7 @@ public sealed class MailService : IDisposable
             {
                 // The topic is quoted so the search treats it as one phrase; the exact topic
                 // comparison then picks out the right conversation from the few hits.
-                var found = Store.Search(SearchQuery.Parse($"\"{story.Topic}\""), limit: 5)
+                var found = Store.Search(SearchQuery.Parse($"\"{story.Topic}\""), max: 5)
                     .FirstOrDefault(x => x.Topic == story.Topic);
                 // An existing summary is left alone, so running the sample again doesn't overwrite
                 // one that was generated for real.
@@ -224,7 +224,7 @@ public sealed class MailService : IDisposable
     /// Bring an account's mail down from its server, then re-clean whatever
     /// needs it. Runs one at a time with the other work that writes to the store.
     /// </summary>
-    public Task<SyncResult> SyncAsync(long accountId, IProgress<ImportProgress>? progress, CancellationToken cancel)
+    public Task<SyncResult> SyncAsync(long accountId, IProgress<ImportProgress>? progress, CancellationToken cancel = default)
         => Exclusive(() =>
         {
             var account = Store.Account(accountId) ?? throw new InvalidOperationException("That account has been removed.");
@@ -282,7 +282,7 @@ public sealed class MailService : IDisposable
     /// Most runs find nothing to do: the work only runs when the store says
     /// it's needed.
     /// </summary>
-    public Task<int> TidyAsync(IProgress<ImportProgress>? progress, CancellationToken cancel)
+    public Task<int> TidyAsync(IProgress<ImportProgress>? progress, CancellationToken cancel = default)
         => Exclusive(() => Tidy(progress), cancel);
 
     private int Tidy(IProgress<ImportProgress>? progress)
@@ -356,7 +356,7 @@ public sealed class MailService : IDisposable
     /// many emails it had, so a new one arriving makes this ask again rather
     /// than showing last fortnight's summary of the fortnight so far.
     /// </summary>
-    public async Task<SummaryRecord> SummariseAsync(ConversationDetail detail, CancellationToken cancel)
+    public async Task<SummaryRecord> SummariseAsync(ConversationDetail detail, CancellationToken cancel = default)
     {
         var key = SecretStore.Load(AiKeyTarget);
         if (string.IsNullOrEmpty(key))
@@ -438,7 +438,7 @@ public sealed class MailService : IDisposable
     /// else adds what was sent here.
     /// </summary>
     public async Task<long> SendNewAsync(long accountId, List<MailAddress> to, string subject, string text,
-        IProgress<ImportProgress>? progress, CancellationToken cancel)
+        IProgress<ImportProgress>? progress, CancellationToken cancel = default)
     {
         var account = Store.Account(accountId) ?? throw new InvalidOperationException("That account has been removed.");
         if (!IsServerAccount(account)) throw new InvalidOperationException("This account can't send.");
@@ -473,7 +473,7 @@ public sealed class MailService : IDisposable
             // by topic and who it was to, which is as good as exact here.
             var topic = TextCleaner.CleanTopic(subject).ToLowerInvariant();
             // Only the newest fifty conversations are checked; if none matches, 0 is returned.
-            var hit = Store.ConversationsForAccount(accountId, limit: 50)
+            var hit = Store.ConversationsForAccount(accountId, "", 50)
                 .FirstOrDefault(h => h.Topic.ToLowerInvariant() == topic &&
                                      to.Any(t => h.GroupKey.Contains(t.Key)));
             return hit?.Id ?? 0;
@@ -501,7 +501,7 @@ public sealed class MailService : IDisposable
     /// doesn't file sent mail inside the conversation would put it somewhere
     /// else entirely.
     /// </summary>
-    public async Task<bool> SendAsync(ConversationDetail detail, string text, CancellationToken cancel)
+    public async Task<bool> SendAsync(ConversationDetail detail, string text, CancellationToken cancel = default)
     {
         var info = GetSendInfo(detail);
         if (!info.CanSend) throw new InvalidOperationException(info.Reason);

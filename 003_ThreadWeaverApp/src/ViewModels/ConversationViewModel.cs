@@ -230,5 +230,5 @@ public sealed class AttachmentViewModel
 	/// <summary>
 	/// Path must be set before Open runs; a new command object is made on each read.
 	/// </summary>
-	public IRelayCommand OpenCommand => new RelayCommand(() => ThreadWeaver.App.Shell.Open(Path!));
+	public IRelayCommand OpenCommand => new RelayCommand(() => Shell.Open(Path!));
 }

@@ -36,7 +36,7 @@ namespace ThreadWeaver.App.Views {
             }
         }
         
-        private Control BuildConversationRow() {
+        private Control BuildAccountRow() {
             var card = new Border {
                 Margin = new Thickness(0, 10, 0, 4),
                 Padding = new Thickness(10, 8, 10, 8),
@@ -57,7 +57,7 @@ namespace ThreadWeaver.App.Views {
                 Margin = new Thickness(0, 1, 10, 1)
             };
             Grid.SetColumn(stripe, 0);
-            stripe.Bind(Border.BackgroundProperty, new Binding("Accent"));
+            stripe.Bind(Border.BackgroundProperty, new Binding("AccentBrush"));
             grid.Children.Add(stripe);
             
             var texts = new StackPanel {
@@ -71,15 +71,15 @@ namespace ThreadWeaver.App.Views {
                 FontWeight = FontWeight.Bold,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
-            title.Bind(TextBlock.ForegroundProperty, new Binding("Accent"));
+            title.Bind(TextBlock.TextProperty, new Binding("Name"));
+            title.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
             texts.Children.Add(title);
             
             var when = new TextBlock {
                 FontSize = 11.5
             };
             when.Classes.Add("muted");
-            when.Bind(TextBlock.TextProperty, new Binding("When"));
+            when.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
             texts.Children.Add(when);
             
             var chevrons = new Panel {
@@ -94,7 +94,7 @@ namespace ThreadWeaver.App.Views {
                 Height = 14
             };
             chevronDown.Bind(PathIcon.ForegroundProperty, chevronDown.GetResourceObservable("TwTextMuted"));
-            chevronDown.Bind(Visual.IsVisibleProperty, new Binding("HasAi"));
+            chevronDown.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
             chevrons.Children.Add(chevronDown);
             
             var chevronRight = new PathIcon {
@@ -103,7 +103,7 @@ namespace ThreadWeaver.App.Views {
                 Height = 14
             };
             chevronRight.Bind(PathIcon.ForegroundProperty, chevronRight.GetResourceObservable("TwTextMuted"));
-            chevronRight.Bind(Visual.IsVisibleProperty, new Binding("!HasAi"));
+            chevronRight.Bind(Visual.IsVisibleProperty, new Binding("!IsExpanded"));
             chevrons.Children.Add(chevronRight);
             
             return card;

@@ -122,10 +122,10 @@ public partial class MainWindow : Window
         var sunIcon = CreateIcon("IconSun", 16);
         // Both icons occupy the same cell in the Panel. The button shows the sun in dark theme and
         // the moon in light theme, which is the theme it will switch to.
-        BindTo(sunIcon, IsVisibleProperty, "IsDarkTheme");
+        BindTo(sunIcon, IsVisibleProperty, "IsDark");
         themeIcons.Children.Add(sunIcon);
         var moonIcon = CreateIcon("IconMoon", 15);
-        BindTo(moonIcon, IsVisibleProperty, "IsLightTheme");
+        BindTo(moonIcon, IsVisibleProperty, "IsLight");
         themeIcons.Children.Add(moonIcon);
         themeButton.Content = themeIcons;
         toolbar.Children.Add(themeButton);
@@ -207,8 +207,8 @@ public partial class MainWindow : Window
     private Panel BuildDetail()
     {
         // All three children share the same cell and rely on the view model's visibility flags.
-        // For the layout to work, at most one of ShowEmptyHint, ShowWelcome or
-        // HasSelectedConversation should be true at a time.
+        // For the layout to work, at most one of ShowPickOne, ShowWelcome or
+        // HasConversation should be true at a time.
         var detail = new Panel();
         Grid.SetColumn(detail, 1);
 
@@ -219,7 +219,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Text = "Choose a conversation on the left."
         };
-        BindTo(hint, IsVisibleProperty, "ShowEmptyHint");
+        BindTo(hint, IsVisibleProperty, "ShowPickOne");
         hint.Classes.Add("muted");
         detail.Children.Add(hint);
 
@@ -281,9 +281,9 @@ public partial class MainWindow : Window
         };
         importFolderButton.Classes.Add("ghost");
         importFolderButton.Click += OnImportFolderClick;
-        // While work is running (IsIdle false), all three import and sample buttons are disabled.
+        // While work is running (CanImport false), all three import and sample buttons are disabled.
         // This keeps two loads from starting together.
-        BindTo(importFolderButton, IsEnabledProperty, "IsIdle");
+        BindTo(importFolderButton, IsEnabledProperty, "CanImport");
         actions.Children.Add(importFolderButton);
 
         var importFileButton = new Button
@@ -293,7 +293,7 @@ public partial class MainWindow : Window
         };
         importFileButton.Classes.Add("ghost");
         importFileButton.Click += OnImportFileClick;
-        BindTo(importFileButton, IsEnabledProperty, "IsIdle");
+        BindTo(importFileButton, IsEnabledProperty, "CanImport");
         actions.Children.Add(importFileButton);
 
         var sampleButton = new Button
@@ -302,8 +302,8 @@ public partial class MainWindow : Window
             Content = CreateIconLabel("IconSparkle", 15, 9, new TextBlock { Text = "Try it with sample mail" })
         };
         sampleButton.Classes.Add("ghost");
-        BindTo(sampleButton, Button.CommandProperty, "LoadSampleCommand");
-        BindTo(sampleButton, IsEnabledProperty, "IsIdle");
+        BindTo(sampleButton, Button.CommandProperty, "ImportSampleCommand");
+        BindTo(sampleButton, IsEnabledProperty, "CanImport");
         actions.Children.Add(sampleButton);
 
         var footnote = new TextBlock
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
     private Panel BuildConversationView()
     {
         var host = new Panel();
-        BindTo(host, IsVisibleProperty, "HasSelectedConversation");
+        BindTo(host, IsVisibleProperty, "HasConversation");
 
         var grid = new Grid
         {
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
             ColumnDefinitions = new ColumnDefinitions("*,Auto")
         };
         // Everything below this grid binds against the selected conversation, not the window's
-        // view model. That is why paths such as Title, Items and CanReply resolve there.
+        // view model. That is why paths such as Topic, Items and CanCompose resolve there.
         BindTo(grid, DataContextProperty, "SelectedConversation");
         host.Children.Add(grid);
 
@@ -359,8 +359,8 @@ public partial class MainWindow : Window
         grid.Children.Add(info);
 
         var title = new TextBlock { FontSize = 26, FontWeight = FontWeight.Bold, TextWrapping = TextWrapping.Wrap };
-        BindTo(title, TextBlock.TextProperty, "Title");
-        BindTo(title, ToolTip.TipProperty, "TitleToolTip");
+        BindTo(title, TextBlock.TextProperty, "Topic");
+        BindTo(title, ToolTip.TipProperty, "CodeText");
         info.Children.Add(title);
 
         var facts = new WrapPanel { Orientation = Orientation.Horizontal };
@@ -372,7 +372,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 12, 4)
         };
-        BindTo(participants, TextBlock.TextProperty, "ParticipantsText");
+        BindTo(participants, TextBlock.TextProperty, "MetaText");
         participants.Classes.Add("muted");
         facts.Children.Add(participants);
 
@@ -388,7 +388,7 @@ public partial class MainWindow : Window
         BindResource(paperclip, TemplatedControl.ForegroundProperty, "TwTextMuted");
         attachments.Children.Add(paperclip);
         var attachmentsText = new TextBlock { FontSize = 13.5 };
-        BindTo(attachmentsText, TextBlock.TextProperty, "AttachmentsText");
+        BindTo(attachmentsText, TextBlock.TextProperty, "AttachmentText");
         attachmentsText.Classes.Add("muted");
         attachments.Children.Add(attachmentsText);
         facts.Children.Add(attachments);
@@ -400,7 +400,7 @@ public partial class MainWindow : Window
             ItemsPanel = new FuncTemplate<Panel?>(() => BuildLabelsPanel()),
             ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildLabelChip())
         };
-        BindTo(labels, ItemsControl.ItemsSourceProperty, "Labels");
+        BindTo(labels, ItemsControl.ItemsSourceProperty, "Folders");
         facts.Children.Add(labels);
 
         var actions = new StackPanel
@@ -418,18 +418,18 @@ public partial class MainWindow : Window
             Content = CreateIcon("IconInfo", 15)
         };
         inspectorToggle.Classes.Add("ghost");
-        BindTo(inspectorToggle, ToggleButton.IsCheckedProperty, "IsInspectorOpen");
+        BindTo(inspectorToggle, ToggleButton.IsCheckedProperty, "IsInspecting");
         ToolTip.SetTip(inspectorToggle, "Why are these emails together? Opens the conversation inspector");
         actions.Children.Add(inspectorToggle);
 
         var summarizeLabel = new TextBlock();
-        BindTo(summarizeLabel, TextBlock.TextProperty, "SummarizeButtonText");
+        BindTo(summarizeLabel, TextBlock.TextProperty, "SummariseLabel");
         var summarizeButton = new Button { Content = CreateIconLabel("IconSparkle", 13, 7, summarizeLabel) };
         summarizeButton.Classes.Add("ghost");
-        BindTo(summarizeButton, Button.CommandProperty, "SummarizeCommand");
+        BindTo(summarizeButton, Button.CommandProperty, "SummariseCommand");
         // When IsEnabled is bound directly as well as the Command, the button is enabled only if
-        // CanSummarize is true and the command can execute.
-        BindTo(summarizeButton, IsEnabledProperty, "CanSummarize");
+        // CanSummarise is true and the command can execute.
+        BindTo(summarizeButton, IsEnabledProperty, "CanSummarise");
         ToolTip.SetTip(summarizeButton, "Summarise this conversation with Claude (sends its cleaned text, never attachments)");
         actions.Children.Add(summarizeButton);
 
@@ -451,7 +451,7 @@ public partial class MainWindow : Window
 
         var summary = new Border { Margin = new Thickness(0, 0, 0, 8) };
         summary.Classes.Add("summary");
-        BindTo(summary, IsVisibleProperty, "ShowSummary");
+        BindTo(summary, IsVisibleProperty, "ShowSummaryCard");
         stack.Children.Add(summary);
 
         var summaryStack = new StackPanel { Spacing = 6 };
@@ -477,7 +477,7 @@ public partial class MainWindow : Window
 
         var reading = new TextBlock { Text = "Reading the conversation…", FontSize = 13.5 };
         reading.Classes.Add("muted");
-        BindTo(reading, IsVisibleProperty, "IsSummarizing");
+        BindTo(reading, IsVisibleProperty, "IsSummarising");
         summaryStack.Children.Add(reading);
 
         var summaryText = new SelectableTextBlock
@@ -486,23 +486,23 @@ public partial class MainWindow : Window
             FontSize = 14,
             LineHeight = 21
         };
-        BindTo(summaryText, TextBlock.TextProperty, "SummaryText");
+        BindTo(summaryText, TextBlock.TextProperty, "Summary");
         BindTo(summaryText, IsVisibleProperty, "HasSummary");
         summaryStack.Children.Add(summaryText);
 
         var stale = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        BindTo(stale, IsVisibleProperty, "IsSummaryStale");
+        BindTo(stale, IsVisibleProperty, "IsOutOfDate");
         summaryStack.Children.Add(stale);
 
         var staleText = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
-        BindTo(staleText, TextBlock.TextProperty, "SummaryStaleText");
+        BindTo(staleText, TextBlock.TextProperty, "OutOfDateText");
         staleText.Classes.Add("muted");
         stale.Children.Add(staleText);
 
         var updateButton = new Button { Content = new TextBlock { Text = "Update summary" } };
         updateButton.Classes.Add("link");
-        BindTo(updateButton, Button.CommandProperty, "SummarizeCommand");
-        BindTo(updateButton, IsEnabledProperty, "CanSummarize");
+        BindTo(updateButton, Button.CommandProperty, "SummariseCommand");
+        BindTo(updateButton, IsEnabledProperty, "CanSummarise");
         stale.Children.Add(updateButton);
 
         var summaryError = new TextBlock
@@ -540,7 +540,7 @@ public partial class MainWindow : Window
         bar.Child = stack;
 
         var composer = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        BindTo(composer, IsVisibleProperty, "CanReply");
+        BindTo(composer, IsVisibleProperty, "CanCompose");
         stack.Children.Add(composer);
 
         var replyBox = new TextBox
@@ -556,14 +556,14 @@ public partial class MainWindow : Window
             VerticalContentAlignment = VerticalAlignment.Top
         };
         Grid.SetColumn(replyBox, 0);
-        BindTo(replyBox, TextBox.TextProperty, "ReplyText");
+        BindTo(replyBox, TextBox.TextProperty, "DraftText");
         BindResource(replyBox, TemplatedControl.BackgroundProperty, "TwInput");
         BindResource(replyBox, TemplatedControl.BorderBrushProperty, "TwCardBorder");
         var sendKey = new KeyBinding { Gesture = KeyGesture.Parse("Ctrl+Enter") };
         // The binding source is the text box itself with the path running through its DataContext.
         // The key binding sits outside the visual template, so this route makes it follow whatever
         // conversation is currently selected.
-        sendKey.Bind(KeyBinding.CommandProperty, new Binding("DataContext.SendReplyCommand") { Source = replyBox });
+        sendKey.Bind(KeyBinding.CommandProperty, new Binding("DataContext.SendCommand") { Source = replyBox });
         replyBox.KeyBindings.Add(sendKey);
         composer.Children.Add(replyBox);
 
@@ -583,7 +583,7 @@ public partial class MainWindow : Window
         };
         Grid.SetColumn(sendButton, 1);
         sendButton.Classes.Add("accent");
-        BindTo(sendButton, Button.CommandProperty, "SendReplyCommand");
+        BindTo(sendButton, Button.CommandProperty, "SendCommand");
         ToolTip.SetTip(sendButton, "Send (Ctrl+Enter)");
         composer.Children.Add(sendButton);
 
@@ -593,7 +593,7 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis,
             Margin = new Thickness(6, 0, 6, 0)
         };
-        BindTo(replyFrom, TextBlock.TextProperty, "ReplyFromText");
+        BindTo(replyFrom, TextBlock.TextProperty, "ComposeHint");
         replyFrom.Classes.Add("muted");
         stack.Children.Add(replyFrom);
 
@@ -602,7 +602,7 @@ public partial class MainWindow : Window
         stack.Children.Add(sendStatus);
 
         var statusInfo = new TextBlock { FontSize = 12 };
-        BindTo(statusInfo, TextBlock.TextProperty, "SendStatusText");
+        BindTo(statusInfo, TextBlock.TextProperty, "SendStatus");
         statusInfo.Classes.Add("muted");
         // The leading ! negates the bound value. Together with the line below it, exactly one of
         // the info and error texts is visible while HasSendStatus is true.
@@ -615,7 +615,7 @@ public partial class MainWindow : Window
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap
         };
-        BindTo(statusError, TextBlock.TextProperty, "SendStatusText");
+        BindTo(statusError, TextBlock.TextProperty, "SendStatus");
         BindTo(statusError, IsVisibleProperty, "SendStatusIsError");
         sendStatus.Children.Add(statusError);
 
@@ -634,7 +634,7 @@ public partial class MainWindow : Window
         // reply bar in column 0 shrink when it is open. The Auto column collapses to nothing when
         // the inspector is hidden.
         Grid.SetRowSpan(inspector, 3);
-        BindTo(inspector, IsVisibleProperty, "IsInspectorOpen");
+        BindTo(inspector, IsVisibleProperty, "IsInspecting");
         BindResource(inspector, Border.BackgroundProperty, "TwSidebarBackground");
         BindResource(inspector, Border.BorderBrushProperty, "TwDivider");
 
@@ -669,7 +669,7 @@ public partial class MainWindow : Window
         var closeButton = new Button { Content = new TextBlock { Text = "Close" } };
         Grid.SetColumn(closeButton, 1);
         closeButton.Classes.Add("link");
-        BindTo(closeButton, Button.CommandProperty, "CloseInspectorCommand");
+        BindTo(closeButton, Button.CommandProperty, "ToggleInspectorCommand");
         ToolTip.SetTip(closeButton, "Close the inspector");
         header.Children.Add(closeButton);
 
@@ -679,7 +679,7 @@ public partial class MainWindow : Window
         var stack = new StackPanel { Margin = new Thickness(20, 0, 20, 24), Spacing = 12 };
         // This second DataContext switch scopes the inspector cards to the conversation's
         // Inspector object. The close button above it stays on the conversation and so reaches
-        // CloseInspectorCommand.
+        // ToggleInspectorCommand.
         BindTo(stack, DataContextProperty, "Inspector");
         scroller.Content = stack;
 
@@ -697,7 +697,7 @@ public partial class MainWindow : Window
             FontSize = 13,
             LineHeight = 19
         };
-        BindTo(listExplanation, TextBlock.TextProperty, "ListExplanation");
+        BindTo(listExplanation, TextBlock.TextProperty, "Placement");
         listStack.Children.Add(listExplanation);
         stack.Children.Add(listCard);
 
@@ -705,8 +705,8 @@ public partial class MainWindow : Window
         {
             ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildReasonRow())
         };
-        BindTo(reasons, ItemsControl.ItemsSourceProperty, "Reasons");
-        BindTo(reasons, IsVisibleProperty, "HasReasons");
+        BindTo(reasons, ItemsControl.ItemsSourceProperty, "Notes");
+        BindTo(reasons, IsVisibleProperty, "HasNotes");
         stack.Children.Add(reasons);
 
         var rowsHeader = new StackPanel { Spacing = 4 };
@@ -715,7 +715,7 @@ public partial class MainWindow : Window
         BindResource(rowsLabel, TextBlock.ForegroundProperty, "TwTextMuted");
         rowsHeader.Children.Add(rowsLabel);
         var rowsSummary = new TextBlock { FontSize = 12.5, TextWrapping = TextWrapping.Wrap };
-        BindTo(rowsSummary, TextBlock.TextProperty, "RowsSummary");
+        BindTo(rowsSummary, TextBlock.TextProperty, "Tally");
         rowsSummary.Classes.Add("muted");
         rowsHeader.Children.Add(rowsSummary);
         var concernsHint = new TextBlock
@@ -724,7 +724,7 @@ public partial class MainWindow : Window
             TextWrapping = TextWrapping.Wrap,
             Text = "Amber and red are the ones to check. If one doesn't belong, Split here moves it (and everything after it) into its own conversation."
         };
-        BindTo(concernsHint, IsVisibleProperty, "HasConcerns");
+        BindTo(concernsHint, IsVisibleProperty, "HasWeakLinks");
         concernsHint.Classes.Add("muted");
         rowsHeader.Children.Add(concernsHint);
         stack.Children.Add(rowsHeader);

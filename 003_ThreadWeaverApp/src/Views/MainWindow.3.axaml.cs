@@ -8,23 +8,17 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.Input;
-using ThreadWeaver.App.Infrastructure.BackgroundImages;
 using ThreadWeaver.App.ViewModels;
 
 namespace ThreadWeaver.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one thread header. No binding here names a source, so each one resolves against the
     /// DataContext the header receives, expected to be the thread's view model.
     /// </summary>
-    private Control BuildThreadHeader()
+    private Control BuildPersonRow()
     {
         // Auto, star, Auto: avatars and status keep their natural width and the text column takes
         // what remains. The transparent background makes empty areas hit-testable, so a
@@ -37,9 +31,9 @@ public partial class MainWindow : Window
         };
 
         var hideItem = new MenuItem();
-        hideItem.Bind(MenuItem.HeaderProperty, new Binding("HideHeader"));
-        hideItem.Bind(MenuItem.CommandProperty, new Binding("HideCommand"));
-        // Both items always stay in the menu; CanHide and CanUnhide decide which one shows.
+        hideItem.Bind(MenuItem.HeaderProperty, new Binding("HidePersonHeader"));
+        hideItem.Bind(MenuItem.CommandProperty, new Binding("HidePersonCommand"));
+        // Both items always stay in the menu; CanHide and CanHideDomain decide which of them show.
         hideItem.Bind(Visual.IsVisibleProperty, new Binding("CanHide"));
         hideItem.Icon = new PathIcon
         {
@@ -49,9 +43,9 @@ public partial class MainWindow : Window
         };
 
         var unhideItem = new MenuItem();
-        unhideItem.Bind(MenuItem.HeaderProperty, new Binding("UnhideHeader"));
-        unhideItem.Bind(MenuItem.CommandProperty, new Binding("UnhideCommand"));
-        unhideItem.Bind(Visual.IsVisibleProperty, new Binding("CanUnhide"));
+        unhideItem.Bind(MenuItem.HeaderProperty, new Binding("HideDomainHeader"));
+        unhideItem.Bind(MenuItem.CommandProperty, new Binding("HideDomainCommand"));
+        unhideItem.Bind(Visual.IsVisibleProperty, new Binding("CanHideDomain"));
 
         var contextMenu = new ContextMenu();
         grid.ContextMenu = contextMenu;
@@ -86,11 +80,11 @@ public partial class MainWindow : Window
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        subjectBlock.Bind(TextBlock.TextProperty, new Binding("Subject"));
+        subjectBlock.Bind(TextBlock.TextProperty, new Binding("Name"));
         textPanel.Children.Add(subjectBlock);
 
         var participantsBlock = new TextBlock { FontSize = 12 };
-        participantsBlock.Bind(TextBlock.TextProperty, new Binding("ParticipantsText"));
+        participantsBlock.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
         participantsBlock.Classes.Add("muted");
         textPanel.Children.Add(participantsBlock);
 
@@ -108,7 +102,7 @@ public partial class MainWindow : Window
             FontSize = 11.5,
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        lastActivityBlock.Bind(TextBlock.TextProperty, new Binding("LastActivityText"));
+        lastActivityBlock.Bind(TextBlock.TextProperty, new Binding("LastDateText"));
         lastActivityBlock.Classes.Add("muted");
         statusPanel.Children.Add(lastActivityBlock);
 

@@ -18,65 +18,6 @@ public partial class MainWindow : Window
     /// </summary>
     private WindowState _prevState = WindowState.Normal;
 
-    public MainWindow()
-    {
-        InitializeComponent();
-
-        var sw = System.Diagnostics.Stopwatch.StartNew();
-        Log("MainWindow init start (login config load on next line)");
-
-        // Microsoft login is the default. If reading the config throws, the failure is logged and
-        // this default stands.
-        bool useMsLogin = true;
-        try
-        {
-            // ReadConfigUseAzureAuth is a cheap file read; HttpClient creation and
-            // MSAL construction inside the factory / MsLogin service are the work.
-            var cfg = ThreadWeaver.App.Services.LoginConfig.ReadConfigUseAzureAuth();
-            Log($"LoginConfig read: UseAzureAuth={cfg} (+{sw.ElapsedMilliseconds}ms)");
-            useMsLogin = cfg;
-        }
-        catch (Exception ex)
-        {
-            Log($"LoginConfig read FAILED: {ex.GetType().Name} {ex.Message}");
-        }
-
-        try
-        {
-            // View-model construction failures are logged and rethrown, so the window never opens
-            // without a DataContext.
-            DataContext = useMsLogin ? new MsLoginViewModel() : new LoginViewModel();
-            Log($"DataContext set: {(useMsLogin ? "MsLoginViewModel" : "LoginViewModel")} (+{sw.ElapsedMilliseconds}ms)");
-        }
-        catch (Exception ex)
-        {
-            Log($"DataContext construction FAILED: {ex.GetType().Name} {ex.Message}");
-            throw;
-        }
-    }
-
-    protected override void OnOpened(EventArgs e)
-    {
-        Log("Window OnOpened (real activation)");
-        base.OnOpened(e);
-    }
-
-    /// <summary>
-    /// Appends timestamped lines to a perf.log under the temp folder. Every exception is swallowed,
-    /// so logging can never break window startup.
-    /// </summary>
-    private static void Log(string msg)
-    {
-        try
-        {
-            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ThreadWeaverLogs");
-            System.IO.Directory.CreateDirectory(dir);
-            var line = $"[{DateTime.Now:HH:mm:ss.fff}] [MainWindow] {msg}{Environment.NewLine}";
-            System.IO.File.AppendAllText(System.IO.Path.Combine(dir, "perf.log"), line);
-        }
-        catch { }
-    }
-
     protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs e)
     {
         base.OnPropertyChanged(e);
@@ -96,31 +37,6 @@ public partial class MainWindow : Window
         }
     }
 
-    public void OnWhyClick(object? sender, EventArgs e)
-    {
-        // The menu item inherits the row's Conversation as its DataContext, while the window's
-        // DataContext is the main view model. Both type checks must pass or the click does
-        // nothing.
-        if (sender is Control c && c.DataContext is ThreadWeaver.Core.Conversation conv && DataContext is MainViewModel vm)
-            _ = vm.ExplainConversationAsync(conv);
-    }
-
-    public void OnMergeClick(object? sender, EventArgs e)
-    {
-        if (sender is Control c && c.DataContext is ThreadWeaver.Core.Conversation conv && DataContext is MainViewModel vm)
-            vm.OpenMergeDialog(new[] { conv.Id! });
-    }
-
-    private PathIcon CreateIcon(string resourceKey, double size)
-    {
-        return new PathIcon
-        {
-            Data = this.FindResource(resourceKey) as Geometry,
-            Width = size,
-            Height = size,
-        };
-    }
-
     private Control BuildConversationRow()
     {
         var row = new Border
@@ -129,22 +45,22 @@ public partial class MainWindow : Window
             BorderThickness = new Thickness(2, 0, 0, 0),
             Background = Brushes.Transparent,
         };
-        // Bindings here resolve against the row's DataContext, a Conversation, whose properties
-        // supply the accent, title, preview and badges.
+        // Bindings here resolve against the row's DataContext, a ConversationRowViewModel, whose
+        // properties supply the accent, title, preview and badges; the menu's through its Owner row.
         row.Bind(Border.BorderBrushProperty, new Binding("AccentBrush"));
 
         // Context menu
         var excludeItem = new MenuItem { Icon = CreateIcon("IconEyeOff", 14) };
-        excludeItem.Bind(MenuItem.HeaderProperty, new Binding("Menu.ExcludeHeader"));
-        excludeItem.Bind(MenuItem.CommandProperty, new Binding("Menu.ExcludeCommand"));
-        // Exclude and include have separate visibility bindings, so normally only one of the two
-        // shows for a given conversation.
-        excludeItem.Bind(Visual.IsVisibleProperty, new Binding("Menu.CanExclude"));
+        excludeItem.Bind(MenuItem.HeaderProperty, new Binding("Owner.HidePersonHeader"));
+        excludeItem.Bind(MenuItem.CommandProperty, new Binding("Owner.HidePersonCommand"));
+        // Hiding the person and hiding their whole domain have separate visibility bindings; the
+        // domain item shows only where the domain isn't a shared provider.
+        excludeItem.Bind(Visual.IsVisibleProperty, new Binding("Owner.CanHide"));
 
         var includeItem = new MenuItem();
-        includeItem.Bind(MenuItem.HeaderProperty, new Binding("Menu.IncludeHeader"));
-        includeItem.Bind(MenuItem.CommandProperty, new Binding("Menu.IncludeCommand"));
-        includeItem.Bind(Visual.IsVisibleProperty, new Binding("Menu.CanInclude"));
+        includeItem.Bind(MenuItem.HeaderProperty, new Binding("Owner.HideDomainHeader"));
+        includeItem.Bind(MenuItem.CommandProperty, new Binding("Owner.HideDomainCommand"));
+        includeItem.Bind(Visual.IsVisibleProperty, new Binding("Owner.CanHideDomain"));
 
         var whyItem = new MenuItem
         {
@@ -188,7 +104,7 @@ public partial class MainWindow : Window
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Topic"));
         textPanel.Children.Add(title);
 
         var preview = new TextBlock
@@ -197,7 +113,7 @@ public partial class MainWindow : Window
             FontSize = 12,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        preview.Bind(TextBlock.TextProperty, new Binding("Preview"));
+        preview.Bind(TextBlock.TextProperty, new Binding("Snippet"));
         textPanel.Children.Add(preview);
 
         var infoPanel = new StackPanel
@@ -215,7 +131,7 @@ public partial class MainWindow : Window
             FontSize = 11.5,
             HorizontalAlignment = HorizontalAlignment.Right,
         };
-        date.Bind(TextBlock.TextProperty, new Binding("DateDisplay"));
+        date.Bind(TextBlock.TextProperty, new Binding("LastDateText"));
         infoPanel.Children.Add(date);
 
         var badges = new StackPanel
@@ -237,7 +153,7 @@ public partial class MainWindow : Window
             FontSize = 11,
             Classes = { "muted" },
         };
-        countText.Bind(TextBlock.TextProperty, new Binding("MessageCount"));
+        countText.Bind(TextBlock.TextProperty, new Binding("CountText"));
 
         var pill = new Border
         {

@@ -9,13 +9,13 @@ namespace ThreadWeaver.App.Views;
 
 public partial class MainWindow : Window
 {
-    private static readonly FuncTemplate<Panel?> PillPanelTemplate = new(() => new StackPanel
+    private static Panel BuildLabelsPanel() => new StackPanel
     {
         Orientation = Orientation.Horizontal,
         Spacing = 6
-    });
+    };
 
-    private static readonly FuncDataTemplate<object> PillTemplate = new((_, _) => new Border
+    private static Control BuildLabelChip() => new Border
     {
         Classes = { "pill" },
         Child = new TextBlock
@@ -24,9 +24,9 @@ public partial class MainWindow : Window
             FontSize = 11.5,
             Classes = { "muted" }
         }
-    });
+    };
 
-    private static readonly FuncDataTemplate<object> DividerTemplate = new((_, _) =>
+    private static Control BuildDateSeparator()
     {
         // The caption column sizes to its text and the two star columns split the rest equally, so
         // the caption stays centred.
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
 
         var caption = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Label"),
+            [!TextBlock.TextProperty] = new Binding("Text"),
             Classes = { "muted" },
             FontSize = 12,
             Margin = new Thickness(12, 0, 12, 0)
@@ -50,12 +50,6 @@ public partial class MainWindow : Window
 
         grid.Children.Add(CreateDividerLine(2));
         return grid;
-    });
-
-    public MainWindow()
-    {
-        InitializeComponent();
-        DataContext = new MainWindowViewModel();
     }
 
     private static Border CreateDividerLine(int column)

@@ -9,36 +9,15 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.VisualTree;
-using ThreadWeaver.App.Ui;
 using ThreadWeaver.App.ViewModels;
 
 namespace ThreadWeaver.App.Views;
 
 public partial class MainWindow : Window
 {
-    private async void OnCopyClick(object? sender, RoutedEventArgs e)
-    {
-        // Both the message and the account must resolve, or the click does nothing. The account is
-        // read from the Tag of the ContextMenu that hosts this item, so a menu without a
-        // MailAccount Tag silently disables copying.
-        if (sender is MenuItem { DataContext: ThreadWeaver.App.ViewModels.MessageViewModel m } mi
-            && mi.FindAncestorOfType<ContextMenu>()?.Tag is ThreadWeaver.App.ViewModels.MailAccount a)
-            await Copy.Execute(a, m, whole: false, include: false, siblings: false);
-    }
-    /// <summary>
-    /// Same lookup as OnCopyClick; the only difference is whole: true, which asks Copy.Execute for
-    /// the whole email rather than the single message.
-    /// </summary>
-    private async void OnCopyAllClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is MenuItem { DataContext: ThreadWeaver.App.ViewModels.MessageViewModel m } mi
-            && mi.FindAncestorOfType<ContextMenu>()?.Tag is ThreadWeaver.App.ViewModels.MailAccount a)
-            await Copy.Execute(a, m, whole: true, include: false, siblings: false);
-    }
-
     // Layout of a single message in the conversation: sender label, attachments,
     // the bubble with its context menu, the status line and any error text.
-    private Control BuildMessageItem()
+    private Control BuildMessageBubble()
     {
         var root = new StackPanel
         {
@@ -50,7 +29,7 @@ public partial class MainWindow : Window
         var meLabel = new TextBlock
         {
             Classes = { "label" },
-            [!TextBlock.TextProperty] = new Binding("SenderName"),
+            [!TextBlock.TextProperty] = new Binding("Label"),
             [!Visual.IsVisibleProperty] = new Binding("IsMe"),
         };
         // Bound through a resource observable rather than set once, so the label colour follows a
@@ -70,8 +49,8 @@ public partial class MainWindow : Window
                 new TextBlock
                 {
                     Classes = { "label" },
-                    [!TextBlock.TextProperty] = new Binding("SenderName"),
-                    [!TextBlock.ForegroundProperty] = new Binding("SenderBrush"),
+                    [!TextBlock.TextProperty] = new Binding("Label"),
+                    [!TextBlock.ForegroundProperty] = new Binding("LabelBrush"),
                     [!Visual.IsVisibleProperty] = new Binding("IsOther"),
                 },
             },
@@ -82,7 +61,7 @@ public partial class MainWindow : Window
             Data = this.FindResource("IconPaperclip") as Geometry,
             Width = 17,
             Height = 17,
-            [!ToolTip.TipProperty] = new Binding("AttachmentsTip"),
+            [!ToolTip.TipProperty] = new Binding("ClipTip"),
             HorizontalAlignment = HorizontalAlignment.Center,
         };
         // Same as the sender label: the muted foreground tracks resource changes instead of being
@@ -93,7 +72,7 @@ public partial class MainWindow : Window
         // DockPanel below. MaxWidth 170 keeps long file names from squeezing the 660-wide message.
         var attachments = new StackPanel
         {
-            [!DockPanel.DockProperty] = new Binding("AttachmentDock"),
+            [!DockPanel.DockProperty] = new Binding("ClipDock"),
             [!Visual.IsVisibleProperty] = new Binding("HasAttachments"),
             Margin = new Thickness(8, 4, 8, 4),
             Spacing = 4,
@@ -115,16 +94,16 @@ public partial class MainWindow : Window
             Header = "Copy",
             InputGesture = KeyGesture.Parse("Ctrl+C"),
         };
-        // Copy and Copy whole email use Click handlers instead of a bound command because they
-        // need the account stored on the menu's Tag. The Ctrl+C gesture is only shown as a hint
-        // here; this code does not register a key binding.
-        copy.Click += OnCopyClick;
+        // Copy and Copy whole email use Click handlers instead of a bound command because Copy
+        // needs the menu's bubble, to copy only the selected text when there is a selection. The
+        // Ctrl+C gesture is only shown as a hint here; this code does not register a key binding.
+        copy.Click += OnCopyBubbleClick;
 
         var copyAll = new MenuItem
         {
             Header = "Copy whole email",
         };
-        copyAll.Click += OnCopyAllClick;
+        copyAll.Click += OnCopyMessageClick;
 
         // IsEnabled is bound separately from the command, so CanSplit alone decides whether the
         // item is greyed out.
@@ -145,14 +124,14 @@ public partial class MainWindow : Window
         var bubble = new Border
         {
             Classes = { "bubble" },
-            [!ToolTip.TipProperty] = new Binding("DateTooltip"),
+            [!ToolTip.TipProperty] = new Binding("RemovedTip"),
             ContextMenu = new ContextMenu
             {
                 Items = { copy, copyAll, new Separator(), split },
             },
             Child = new SelectableTextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("Body"),
+                [!TextBlock.TextProperty] = new Binding("Text"),
                 TextWrapping = TextWrapping.Wrap,
                 FontSize = 14,
                 LineHeight = 21,
@@ -173,8 +152,8 @@ public partial class MainWindow : Window
         var viewOriginal = new Button
         {
             Classes = { "link" },
-            [!Button.CommandProperty] = new Binding("ViewOriginalCommand"),
-            [!Visual.IsVisibleProperty] = new Binding("HasOriginal"),
+            [!Button.CommandProperty] = new Binding("OpenOriginalCommand"),
+            [!Visual.IsVisibleProperty] = new Binding("IsDownloaded"),
             Content = new TextBlock { Text = "View original" },
         };
         ToolTip.SetTip(viewOriginal, "Open the full original email");
@@ -189,7 +168,7 @@ public partial class MainWindow : Window
             {
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("TimeLabel"),
+                    [!TextBlock.TextProperty] = new Binding("FooterText"),
                     Classes = { "muted" },
                     FontSize = 11.5,
                     VerticalAlignment = VerticalAlignment.Center,
@@ -197,8 +176,8 @@ public partial class MainWindow : Window
                 new Button
                 {
                     Classes = { "link" },
-                    [!Button.CommandProperty] = new Binding("DownloadFullCommand"),
-                    [!Visual.IsVisibleProperty] = new Binding("CanDownloadFull"),
+                    [!Button.CommandProperty] = new Binding("DownloadCommand"),
+                    [!Visual.IsVisibleProperty] = new Binding("CanDownload"),
                     Content = new StackPanel
                     {
                         Orientation = Orientation.Horizontal,

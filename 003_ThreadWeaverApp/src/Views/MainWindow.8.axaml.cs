@@ -13,14 +13,14 @@ public partial class MainWindow : Window
     /// card's DataContext at runtime, so renaming a view-model property silently breaks the
     /// binding.
     /// </summary>
-    private static Control BuildMessageCard()
+    private static Control BuildInspectorRow()
     {
         var sender = new TextBlock
         {
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         sender.Classes.Add("label");
-        sender.Bind(TextBlock.TextProperty, new Binding("Sender"));
+        sender.Bind(TextBlock.TextProperty, new Binding("Who"));
 
         var date = new TextBlock
         {
@@ -30,7 +30,7 @@ public partial class MainWindow : Window
         // an ellipsis instead of pushing the date off the card.
         Grid.SetColumn(date, 1);
         date.Classes.Add("muted");
-        date.Bind(TextBlock.TextProperty, new Binding("DateText"));
+        date.Bind(TextBlock.TextProperty, new Binding("When"));
 
         var header = new Grid
         {
@@ -45,7 +45,7 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         recipients.Classes.Add("muted");
-        recipients.Bind(TextBlock.TextProperty, new Binding("Recipients"));
+        recipients.Bind(TextBlock.TextProperty, new Binding("Subject"));
 
         var badgeText = new TextBlock
         {
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Left,
             Child = badgeText
         };
-        badge.Bind(Border.BackgroundProperty, new Binding("AccentBrush"));
+        badge.Bind(Border.BackgroundProperty, new Binding("BadgeBrush"));
 
         var body = new TextBlock
         {
@@ -70,7 +70,7 @@ public partial class MainWindow : Window
             FontSize = 13,
             LineHeight = 19
         };
-        body.Bind(TextBlock.TextProperty, new Binding("Body"));
+        body.Bind(TextBlock.TextProperty, new Binding("Reason"));
 
         // A selectable block lets the user copy raw header values. It derives from TextBlock, so
         // TextBlock.TextProperty applies.
@@ -83,18 +83,18 @@ public partial class MainWindow : Window
             TextWrapping = TextWrapping.Wrap
         };
         headers.Classes.Add("muted");
-        headers.Bind(TextBlock.TextProperty, new Binding("HeadersText"));
-        headers.Bind(Visual.IsVisibleProperty, new Binding("ShowHeaders"));
+        headers.Bind(TextBlock.TextProperty, new Binding("Evidence"));
+        headers.Bind(Visual.IsVisibleProperty, new Binding("ShowEvidence"));
 
         var headersToggleText = new TextBlock();
-        headersToggleText.Bind(TextBlock.TextProperty, new Binding("HeadersToggleText"));
+        headersToggleText.Bind(TextBlock.TextProperty, new Binding("EvidenceLabel"));
 
         var headersToggle = new Button
         {
             Content = headersToggleText
         };
         headersToggle.Classes.Add("link");
-        headersToggle.Bind(Button.CommandProperty, new Binding("ToggleHeadersCommand"));
+        headersToggle.Bind(Button.CommandProperty, new Binding("ToggleEvidenceCommand"));
         ToolTip.SetTip(headersToggle, "The headers threading used: Message-ID, In-Reply-To, References, thread, folder");
 
         var splitIcon = new PathIcon
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         // toggle stays in column 0.
         Grid.SetColumn(split, 2);
         split.Classes.Add("link");
-        split.Bind(Button.CommandProperty, new Binding("SplitHereCommand"));
+        split.Bind(Button.CommandProperty, new Binding("SplitCommand"));
         split.Bind(Visual.IsVisibleProperty, new Binding("CanSplit"));
         ToolTip.SetTip(split, "This email and everything after it become a separate conversation");
 
@@ -155,7 +155,7 @@ public partial class MainWindow : Window
         card.Classes.Add("card");
         // The same AccentBrush colours both the badge and this border. The 3-pixel left edge forms
         // the accent stripe.
-        card.Bind(Border.BorderBrushProperty, new Binding("AccentBrush"));
+        card.Bind(Border.BorderBrushProperty, new Binding("BadgeBrush"));
         return card;
     }
 }

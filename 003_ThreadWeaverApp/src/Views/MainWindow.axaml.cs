@@ -19,6 +19,8 @@ public partial class MainWindow : Window
         InitializeComponent();
     }
 
+    private void InitializeComponent() => BuildLayout();
+
     private MainWindowViewModel Vm => (MainWindowViewModel)DataContext!;
 
     private async void OnSettingsClick(object? sender, RoutedEventArgs e)
@@ -30,11 +32,6 @@ public partial class MainWindow : Window
     private async void OnCopyClick(object? sender, RoutedEventArgs e)
     {
         await CopyText(BubbleText(sender)?.DataContext as MessageBubbleViewModel);
-    }
-
-    private async void OnCopyAllClick(object? sender, RoutedEventArgs e)
-    {
-        await CopyText(((sender as Control)?.DataContext as BubbleGroupViewModel)?.CopyableText());
     }
 
     private async Task CopyText(MessageBubbleViewModel? bubble)
@@ -83,30 +80,6 @@ public partial class MainWindow : Window
         if (sent)
         {
             Vm.Reveal(model.CreatedConversationId, "Sent. The new conversation is open.");
-        }
-    }
-
-    private async void OnMergeClick(object? sender, RoutedEventArgs e)
-    {
-        if (Vm.SelectedConversation == null)
-        {
-            return;
-        }
-
-        var header = Vm.Mail.Store.Header(Vm.SelectedConversation.Id);
-        // A conversation no longer in the store has no header, so no merge dialog opens.
-        if (header == null)
-        {
-            return;
-        }
-
-        var merge = new MergeWindow { DataContext = new MergeViewModel(Vm.Mail, header, Vm.PeopleNow()) };
-        // A dialog closed without a result returns 0, so 0 means no merge target was picked.
-        var targetId = await merge.ShowDialog<long>(this);
-
-        if (targetId != 0)
-        {
-            Vm.Merge(header.Id, targetId);
         }
     }
 

@@ -10,29 +10,18 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using ThreadWeaver.App.ViewModels;
-using ThreadWeaver.Core;
 
 namespace ThreadWeaver.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-
-        // The hook runs on every DataContext change, and also once here for a context that is
-        // already set.
-        DataContextChanged += (_, _) => HookViewModel();
-        HookViewModel();
-    }
-
     // Header row of the newsletters & notifications group: an icon badge, the
     // title with a summary line, and a chevron that shows whether the group is
     // expanded.
     public static readonly FuncDataTemplate<object> NewsletterGroupHeaderTemplate =
-        new((_, _) => BuildNewsletterGroupHeader());
+        new((_, _) => BuildNewsletterRow());
 
-    private static Control BuildNewsletterGroupHeader()
+    private static Control BuildNewsletterRow()
     {
         // The transparent background makes the whole row hit-testable, including the gaps between
         // its children.
@@ -74,7 +63,7 @@ public partial class MainWindow : Window
         text.Children.Add(title);
         var subtitle = new TextBlock { FontSize = 12 };
         subtitle.Classes.Add("muted");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("CountText"));
         text.Children.Add(subtitle);
         root.Children.Add(text);
 
@@ -105,81 +94,6 @@ public partial class MainWindow : Window
         return icon;
     }
 
-    // Collapse/expand the folder panel with an animated width, and flip the
-    // toggle chevron to match.
-    private void ToggleFolderPanel(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not MainViewModel vm || LayoutRoot.ColumnDefinitions.Count == 0)
-            return;
-
-        // The state is read before SetFolderPanelCollapsed flips it, so expand means "was
-        // collapsed". The target width below depends on it.
-        var expand = vm.IsFolderPanelCollapsed;
-        if (expand)
-        {
-            vm.SetFolderPanelCollapsed(false);
-            FolderChevron.Data =
-                (Avalonia.Media.Geometry?)Avalonia.Application.Current!.Resources["IconChevronRight"];
-        }
-        else
-        {
-            vm.SetFolderPanelCollapsed(true);
-            FolderChevron.Data =
-                (Avalonia.Media.Geometry?)Avalonia.Application.Current!.Resources["IconChevronLeft"];
-        }
-
-        var gridLength = LayoutRoot.ColumnDefinitions[0].Width;
-        // Only Value is taken, whatever the current unit, and every tick writes Pixel widths, so
-        // the column stays in pixels after the first toggle.
-        var fromWidth = gridLength.Value;
-        // Expanding restores vm.LastPanelWidth, and collapsing always animates to zero.
-        var toWidth = expand ? vm.LastPanelWidth : 0.0;
-
-        var easing = new Avalonia.Animation.Easings.CubicEaseOut();
-        var duration = TimeSpan.FromMilliseconds(180);
-        var started = DateTime.UtcNow;
-
-        var col = LayoutRoot.ColumnDefinitions[0];
-        // Ticks every 15 ms over 180 ms, so about 12 steps per animation.
-        var timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(15) };
-        timer.Tick += (_, _) =>
-        {
-            // Clamped at 1 so the last tick lands exactly on toWidth before the timer stops, even
-            // if a tick runs late.
-            var progress = Math.Min(1.0, (DateTime.UtcNow - started) / duration);
-            var width = fromWidth + (toWidth - fromWidth) * easing.Ease(progress);
-            col.Width = new GridLength(width, GridUnitType.Pixel);
-            if (progress >= 1.0)
-                timer.Stop();
-        };
-        timer.Start();
-    }
-
-    private void ShowFeatureBanner()
-    {
-        if (DataContext is not MainViewModel vm || vm.WhatsNewVersion.Length == 0) return;
-        var wv = vm.WhatsNewVersion;
-        // Inbox areas count only while they still hold unread mail.
-        var inbox = Services.ReleaseNotes.InboxAreas(wv)
-            .Where(a => vm.UnreadCountForArea(a) > 0)
-            .ToList();
-        var other = Services.ReleaseNotes.OtherAreas(wv)
-            .Where(a => SameEntries(a, wv))
-            .ToList();
-        // The marker is dismissed before the empty check, so the banner is offered at most once
-        // per version, even when nothing qualifies.
-        vm.DismissWhatsNewMarkerCommand.Execute(null);
-        if (inbox.Count == 0 && other.Count == 0) return;
-        Services.AreaBanner.Show(FindControl<Panel>("BannerLayer")!, vm.OpenAreaCommand, inbox, other, wv);
-    }
-
-    // “The areas providing this entry” on the notes card: which app tabs have
-    // new content matching this entry’s summary. Best-effort by keyword, so it
-    // stays empty when nothing matches rather than guessing.
-    public System.Collections.Generic.IReadOnlyList<string> WhatsNewAreas(string summary) =>
-        Services.ReleaseNotes.TabConnect(
-            ((MainViewModel)DataContext!).WhatsNewVersion, summary);
-
     private bool _contextMenuSelected;
 
     private void OnGridSelectionChanged(object? sender, SelectionChangedEventArgs e)
@@ -188,73 +102,7 @@ public partial class MainWindow : Window
         _contextMenuSelected = false;
     }
 
-    private void OnContextSelect(object? sender, RoutedEventArgs e)
-    {
-        _contextMenuSelected = true;
-        ((IndexRow?)((Border?)sender)?.DataContext)?.SelectContextMenuTarget();
-    }
-
-    private void OnContextClearSelection(object? sender, RoutedEventArgs e)
-    {
-        _contextMenuSelected = true;
-        ((IndexRow?)((Border?)sender)?.DataContext)?.ClearSelectionFromGrid();
-    }
-
     // The grid header/date row splitter: drag down to reveal more date headers,
     // drag up to reveal more list; tap to reset.
     private double _spliterStartOffset;
-
-    protected override void OnClosed(EventArgs e)
-    {
-        // Logging stops before base shutdown and starts in OnOpened before base, so the two mirror
-        // each other.
-        Services.SyncLogService.Instance.Stop();
-        base.OnClosed(e);
-    }
-
-    private void GridHeaderSpliter_OnDragDelta(object? sender, VectorEventArgs e)
-    {
-        if (DataContext is not MainViewModel vm)
-            return;
-        // e.Vector is added to the offset captured at drag start, not to the current offset, so it
-        // is used as the total movement since the drag began.
-        vm.GridDateOffset = _spliterStartOffset + e.Vector.Y;
-    }
-
-    private void GridHeaderSpliter_OnDragStarted(object? sender, VectorEventArgs e)
-    {
-        if (DataContext is not MainViewModel vm)
-            return;
-        _spliterStartOffset = vm.GridDateOffset;
-    }
-
-    private void GridHeaderSpliter_OnDragCompleted(object? sender, VectorEventArgs e)
-    {
-        if (DataContext is not MainViewModel vm)
-            return;
-        vm.GridDateOffset = _spliterStartOffset + e.Vector.Y;
-    }
-
-    private void GridHeaderSpliterReset_OnTapped(object? sender, TappedEventArgs e)
-    {
-        if (DataContext is not MainViewModel vm)
-            return;
-        // Tapping the splitter puts the date-header offset back to zero.
-        vm.GridDateOffset = 0;
-        // Marked handled so the tap does not also reach controls further up.
-        e.Handled = true;
-    }
-
-    protected override void OnOpened(EventArgs e)
-    {
-        Services.SyncLogService.Instance.Start();
-        base.OnOpened(e);
-        ShowFeatureBanner();
-        if (DataContext is MainViewModel vm)
-        {
-            // Both tasks are discarded, so the window opens without waiting on them.
-            _ = vm.LoadAvatarOrInitialsAsync();
-            _ = vm.Refresh(false);
-        }
-    }
 }

@@ -28,14 +28,9 @@ public partial class SettingsWindow : Window
         if (match is not null) vm.Selected = match;
     }
 
-    public SettingsWindow()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>One row in the list of account kinds that can be added: an icon and its label.</summary>
+    /// <summary>One row in the list of sections down the side: an icon and its name.</summary>
     internal static IDataTemplate AccountKindTemplate { get; } =
-        new FuncDataTemplate<AccountKindViewModel>((_, _) => BuildAccountKindRow());
+        new FuncDataTemplate<SettingsSection>((_, _) => BuildAccountKindRow());
 
     /// <summary>One connected account: its name and status, and the buttons that act on it.</summary>
     internal IDataTemplate ConnectedAccountTemplate =>
@@ -58,7 +53,7 @@ public partial class SettingsWindow : Window
         row.Children.Add(icon);
 
         var label = new TextBlock { FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Name"));
         row.Children.Add(label);
 
         return row;
@@ -78,14 +73,14 @@ public partial class SettingsWindow : Window
 
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         var title = new TextBlock { FontSize = 14 };
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         text.Children.Add(title);
 
         // Wrapping keeps a long summary inside the star column instead of pushing the buttons off
         // the row.
         var detail = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap };
         detail.Classes.Add("muted");
-        detail.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
         text.Children.Add(detail);
         row.Children.Add(text);
 
@@ -106,13 +101,13 @@ public partial class SettingsWindow : Window
         buttons.Children.Add(edit);
 
         var syncNow = GhostButton("Sync now", "Fetch new mail now (it also happens every 10 minutes)");
-        syncNow.Bind(Button.CommandProperty, new Binding("SyncNowCommand"));
-        syncNow.Bind(IsVisibleProperty, new Binding("CanSyncNow"));
+        syncNow.Bind(Button.CommandProperty, new Binding("SyncCommand"));
+        syncNow.Bind(IsVisibleProperty, new Binding("CanSync"));
         buttons.Children.Add(syncNow);
 
         var signInAgain = GhostButton("Sign in again", "If Microsoft asks you to sign in again (password changed, or access revoked)");
-        signInAgain.Bind(Button.CommandProperty, new Binding("SignInAgainCommand"));
-        signInAgain.Bind(IsVisibleProperty, new Binding("NeedsSignIn"));
+        signInAgain.Bind(Button.CommandProperty, new Binding("SignInCommand"));
+        signInAgain.Bind(IsVisibleProperty, new Binding("CanSignIn"));
         buttons.Children.Add(signInAgain);
 
         var remove = GhostButton("Remove", "Takes its mail out of ThreadWeaver and forgets the saved password. Your files and mailbox aren't touched.");

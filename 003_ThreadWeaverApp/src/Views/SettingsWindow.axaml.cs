@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using ThreadWeaver.App.ViewModels;
 
@@ -9,6 +10,9 @@ public partial class SettingsWindow : Window
     public SettingsWindow()
     {
         InitializeComponent();
+        SectionList.ItemTemplate = AccountKindTemplate;
+        AccountList.ItemTemplate = ConnectedAccountTemplate;
+        KindList.ItemTemplate = new FuncDataTemplate<AccountKindViewModel>((_, _) => BuildSourceKindCard());
     }
 
     /// <summary>
@@ -39,26 +43,6 @@ public partial class SettingsWindow : Window
         if (path is null) return;
         Vm.Import(path);
         Close();
-    }
-
-    private async void OnAddServerClick(object? sender, RoutedEventArgs e)
-    {
-        var dialog = new AddServerDialog();
-        var result = await dialog.ShowDialog<Types.ServerEntry?>(this);
-        // A null result means the dialog was dismissed without adding a server.
-        if (result is not null)
-            Vm.AddServer(result);
-    }
-
-    private async void OnEditAccountClick(object? sender, RoutedEventArgs e)
-    {
-        if (Vm.SelectedAccount is not { } account)
-            return;
-        var dialog = new EditAccountDialog();
-        dialog.Initialise(account.Profile);
-        var profile = await dialog.ShowDialog<Core.Types.AccountProfile?>(this);
-        if (profile is not null)
-            Vm.UpdateAccount(profile);
     }
 
     private async void OnImportFileClick(object? sender, RoutedEventArgs e)
