@@ -49,6 +49,9 @@ public partial class MainWindow : Window
 
         var contextMenu = new ContextMenu();
         grid.ContextMenu = contextMenu;
+        // A right-click only opens the menu: selecting the row would also fold it and rebuild the
+        // list, which takes the menu away with the row.
+        grid.PointerPressed += (_, e) => e.Handled = e.GetCurrentPoint(grid).Properties.IsRightButtonPressed;
         contextMenu.Items.Add(hideItem);
         contextMenu.Items.Add(unhideItem);
 
