@@ -11,7 +11,9 @@ if [ ! -f "$data/enron.pst" ]; then
   rm -rf "$data/npm"
 fi
 dotnet build ThreadWeaver.slnx
-# The keyring lives in a folder of its own, so a keyring left by another run can't be locked against this one.
-export XDG_DATA_HOME="$(mktemp -d)"
-trap 'rm -rf "$XDG_DATA_HOME"' EXIT
+# The mail servers and the keyring live in folders of their own for this run, so nothing left by
+# another run (a keyring locked with another password, mail already on the server) gets in the way.
+export TW_SERVERS_DIR="$(mktemp -d)" XDG_DATA_HOME="$(mktemp -d)"
+trap 'bash tests/servers.sh stop "$TW_SERVERS_DIR"; rm -rf "$XDG_DATA_HOME" "$TW_SERVERS_DIR"' EXIT
+bash tests/servers.sh start "$TW_SERVERS_DIR"
 dbus-run-session -- sh -c 'printf threadweaver | gnome-keyring-daemon --unlock --components=secrets >/dev/null && dotnet test ThreadWeaver.slnx --no-build'
