@@ -1,0 +1,8 @@
+// Stand-ins for outside services ThreadWeaver talks to, served from one small web server on
+// loopback: start it with `dotnet run --project stubs -- --urls http://127.0.0.1:10080`.
+//   /v1/messages   Anthropic's Messages API (Claude), for summaries      (Claude.cs)
+using ThreadWeaver.Stubs;
+
+var app = WebApplication.CreateBuilder(args).Build();
+Claude.Map(app);
+app.Run();
