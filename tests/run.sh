@@ -15,11 +15,12 @@ dotnet build ThreadWeaver.slnx
 # another run (a keyring locked with another password, mail already on the server) gets in the way.
 export TW_SERVERS_DIR="$(mktemp -d)" XDG_DATA_HOME="$(mktemp -d)"
 stubs=""
-trap 'kill $stubs 2>/dev/null; bash tests/servers.sh stop "$TW_SERVERS_DIR"; rm -rf "$XDG_DATA_HOME" "$TW_SERVERS_DIR"' EXIT
+trap 'kill $stubs 2>/dev/null || true; bash tests/servers.sh stop "$TW_SERVERS_DIR"; rm -rf "$XDG_DATA_HOME" "$TW_SERVERS_DIR"' EXIT
 bash tests/servers.sh start "$TW_SERVERS_DIR"
-# The stand-ins in stubs/ for the services that can't be reached from here (Claude), and where the app finds them.
+# The stand-ins in stubs/ for the services that can't be reached from here (Claude, Microsoft Graph), and where
+# the app and the tests find them.
 dotnet stubs/bin/Debug/net10.0/ThreadWeaver.Stubs.dll --urls http://127.0.0.1:10080 > "$TW_SERVERS_DIR/stubs.log" 2>&1 &
 stubs=$!
-export ANTHROPIC_BASE_URL=http://127.0.0.1:10080
+export ANTHROPIC_BASE_URL=http://127.0.0.1:10080 TW_STUBS_URL=http://127.0.0.1:10080
 for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/10080) 2>/dev/null && break; sleep 0.1; done
 dbus-run-session -- sh -c 'printf threadweaver | gnome-keyring-daemon --unlock --components=secrets >/dev/null && dotnet test ThreadWeaver.slnx --no-build'

@@ -68,9 +68,9 @@ submission_relay_port = 10026
 submission_relay_trusted = yes
 CONF
   chown -R dovecot:dovecot "$dir/mail"
-  smtp-sink -u root -d "$dir/sink/%M." 127.0.0.1:10026 10 > "$dir/sink.log" 2>&1 &
+  smtp-sink -u root -d "$dir/sink/%M." 127.0.0.1:10026 10 < /dev/null > "$dir/sink.log" 2>&1 &
   echo $! > "$dir/sink.pid"
-  dovecot -c "$dir/dovecot.conf"
+  dovecot -c "$dir/dovecot.conf" < /dev/null > /dev/null 2>&1
   for port in 10143 10110 10587 10026; do
     for _ in $(seq 50); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
   done

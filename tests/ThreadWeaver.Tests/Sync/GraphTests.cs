@@ -1,0 +1,115 @@
+using Microsoft.Identity.Client;
+using MimeKit;
+using ThreadWeaver.Core;
+using ThreadWeaver.Sync;
+using Xunit;
+
+namespace ThreadWeaver.Tests.Sync;
+
+/// <summary>Microsoft 365 mail through Graph, against the stand-in the test run starts.</summary>
+public sealed class GraphTests : IDisposable
+{
+    private static readonly DateTime Day = new(2026, 12, 1, 9, 0, 0, DateTimeKind.Utc);
+    private readonly TempFolder _dir = new();
+    private readonly MailStore _store;
+    private readonly string _token = "token-" + Guid.NewGuid().ToString("N");
+    private readonly long _account;
+
+    public GraphTests()
+    {
+        _store = new MailStore(_dir.File("threadweaver.db"));
+        _account = _store.AddAccount("graph", "user@example.test", "user@example.test");
+    }
+
+    public void Dispose() { _store.Dispose(); _dir.Dispose(); }
+
+    private SyncResult Sync() => GraphSyncer.SyncAsync(_store, _account, GraphStub.Client(_token), null, CancellationToken.None).Result;
+
+    [Fact]
+    public async Task Sync_reads_the_mail_folders_threads_by_conversation_marks_bulk_and_then_takes_only_the_delta()
+    {
+        var g = GraphStub.Client(_token);
+        var me = await GraphSyncer.ProfileAsync(g, CancellationToken.None);
+        Assert.Equal(("Test User", "user@example.test"), (me.DisplayName, me.Address));
+
+        GraphStub.Add(_token, "inbox", "ann@example.test", "Roof repair", "Can you come Monday?", Day, "c1");
+        GraphStub.Add(_token, "sentitems", "user@example.test", "RE: Roof repair", "Monday works.", Day.AddHours(1), "c1");
+        GraphStub.Add(_token, "f-projects", "bob@example.test", "Kitchen plans", "Drawings attached.", Day);
+        GraphStub.Add(_token, "inbox", "deals@shop.example", "Winter sale", "Everything half price.", Day, classification: "other");
+        GraphStub.Add(_token, "junkemail", "spam@x.example", "You won", "Claim now.", Day);
+
+        var first = Sync();
+        Assert.Equal((4, 4, 4), (first.Folders, first.Read, first.Added));
+        var roof = _store.LoadConversation(_store.ConversationsForAccount(_account, "roof", 5).Single().Id)!;
+        Assert.Equal(new[] { "Inbox", "Sent Items" }, roof.Messages.Select(m => m.FolderPath));
+        Assert.Equal("Inbox/Projects", _store.ConversationsForAccount(_account, "kitchen", 5).Select(h => _store.LoadConversation(h.Id)!.Messages[0].FolderPath).Single());
+        Assert.Equal(new[] { "Winter sale" }, _store.BulkConversations(_account).Select(h => h.Topic));
+        Assert.Empty(_store.ConversationsForAccount(_account, "claim", 5));
+
+        for (int i = 0; i < 4; i++) GraphStub.Add(_token, "inbox", "ann@example.test", "RE: Roof repair", "Update " + i, Day.AddDays(1 + i), "c1");
+        var second = Sync();
+        Assert.Equal((4, 4), (second.Read, second.Added));
+        Assert.Equal(6, _store.LoadConversation(roof.Id)!.Messages.Count);
+        Assert.Equal(0, Sync().Read);
+    }
+
+    [Fact]
+    public async Task A_full_message_is_fetched_as_mime_with_its_attachments()
+    {
+        GraphStub.Add(_token, "inbox", "ann@example.test", "Quote", "Quote attached.", Day, attachment: "quote.txt");
+        Sync();
+        var conv = _store.LoadConversation(_store.ConversationsForAccount(_account, "", 5).Single().Id)!;
+        var message = conv.Messages.Single();
+        Assert.StartsWith("graph:", message.SourceRef);
+
+        var g = GraphStub.Client(_token);
+        var mime = await GraphSyncer.FetchAsync(g, message.SourceRef, CancellationToken.None);
+        Assert.Equal(message.InternetMessageId, mime.MessageId);
+        var full = FullMessageFetcher.Fetch(_store, conv.Code, message, m => GraphSyncer.FetchAsync(g, m.SourceRef, CancellationToken.None).Result);
+        Assert.Equal("contents of ", File.ReadAllText(full.Attachments.Single().CachePath!));
+    }
+
+    [Fact]
+    public async Task New_mail_and_replies_go_out_through_graph_and_come_back_with_the_next_sync()
+    {
+        GraphStub.Add(_token, "inbox", "ann@example.test", "Fence", "The fence is down.", Day, "c-fence");
+        Sync();
+        var g = GraphStub.Client(_token);
+        var original = _store.LoadConversation(_store.ConversationsForAccount(_account, "fence", 5).Single().Id)!;
+        await MailSender.SendGraphAsync(g, new OutgoingReply
+        {
+            From = new MailAddress("", "user@example.test"), To = { new MailAddress("Ann", "ann@example.test") }, Subject = "Fence",
+            Text = "I'll fix it Saturday.", GraphReplyToId = original.Messages[0].SourceRef["graph:".Length..],
+        }, CancellationToken.None);
+        await MailSender.SendGraphAsync(g, new OutgoingReply
+        {
+            From = new MailAddress("", "user@example.test"), To = { new MailAddress("Bob", "bob@example.test") }, Subject = "Paint", Text = "Which colour?",
+        }, CancellationToken.None);
+
+        Assert.Equal(2, Sync().Added);
+        var fence = _store.LoadConversation(original.Id)!;
+        Assert.Equal(new[] { "The fence is down.", "I'll fix it Saturday." }, fence.Messages.Select(m => m.Text));
+        Assert.True(fence.Messages[1].FromMe);
+        Assert.Equal("Sent Items", _store.LoadConversation(_store.ConversationsForAccount(_account, "paint", 5).Single().Id)!.Messages[0].FolderPath);
+        await Assert.ThrowsAsync<GraphException>(() => MailSender.SendGraphAsync(g, new OutgoingReply
+        {
+            From = new MailAddress("", "user@example.test"), To = { new MailAddress("", "ann@example.test") }, Text = "x", GraphReplyToId = "gone",
+        }, CancellationToken.None));
+    }
+
+    [Fact]
+    public void Sign_in_failures_are_explained_in_plain_words()
+    {
+        Assert.Equal("Sign-in timed out or was cancelled.", GraphAuth.Explain(new OperationCanceledException()));
+        Assert.Equal("Sign-in was cancelled.", GraphAuth.Explain(new MsalClientException("authentication_canceled", "User canceled")));
+        Assert.StartsWith("Your organisation needs an administrator",
+            GraphAuth.Explain(new MsalServiceException("invalid_grant", "AADSTS65001: The user or administrator has not consented.")));
+        Assert.StartsWith("This client ID isn't registered",
+            GraphAuth.Explain(new MsalServiceException("unauthorized_client", "AADSTS700016: Application not found.")));
+        Assert.StartsWith("The app registration only allows one organisation",
+            GraphAuth.Explain(new MsalServiceException("invalid_request", "AADSTS50020: User account from identity provider does not exist.")));
+        Assert.Equal("Microsoft sign-in failed: AADSTS90002: Tenant not found.",
+            GraphAuth.Explain(new MsalServiceException("invalid_request", "AADSTS90002: Tenant not found.\nTrace ID: 1")));
+        Assert.Equal("No network.", GraphAuth.Explain(new HttpRequestException("No network.")));
+    }
+}
