@@ -101,8 +101,6 @@ public static class PstImporter
     private static string Extract(string pst)
     {
         var info = new FileInfo(pst);
-        if (!info.Exists)
-            throw new FileNotFoundException("The Outlook file " + pst + " isn't there any more.", pst);
         var key = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(pst + "|" + info.Length + "|" + info.LastWriteTimeUtc.Ticks)))[..16];
         var folder = Path.Combine(Path.GetTempPath(), "ThreadWeaver-pst", key);
         if (Directory.Exists(folder))
