@@ -3,9 +3,10 @@
 // GraphClient and MailSender use, from mail it holds in memory: the profile, well-known folders (404
 // for absent ones), folder and child-folder lists, messages/delta with nextLink/deltaLink paging, a
 // message's MIME ($value), sendMail and reply (both file the sent message in Sent Items). Mail is
-// given to it the way Graph creates a message in a folder: POST /me/mailFolders/{id}/messages.
-// Any bearer token is accepted; each distinct token has a mailbox of its own. Lists come back a few
-// items a page, so paging is always exercised.
+// given to it the way Graph creates a message in a folder: POST /me/mailFolders/{id}/messages, and a
+// folder the way Graph creates one: POST /me/mailFolders/{id}/childFolders.
+// Each mailbox belongs to the user a bearer token from the sign-in stand-in (SignIn.cs) stands for; any
+// other token is refused. Lists come back a few items a page, so paging is always exercised.
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -22,30 +23,35 @@ public static class Graph
         public string? WellKnown = wellKnown, Parent = parent;
     }
 
-    private sealed class Mailbox
+    private sealed class Mailbox(string name, string address)
     {
+        public string Name = name, Address = address;
         public long Sequence;
         public List<Folder> Folders = new()
         {
             new("f-inbox", "Inbox", "inbox", null), new("f-sent", "Sent Items", "sentitems", null),
             new("f-drafts", "Drafts", "drafts", null), new("f-deleted", "Deleted Items", "deleteditems", null),
             new("f-junk", "Junk Email", "junkemail", null), new("f-archive", "Archive", "archive", null),
-            new("f-projects", "Projects", null, "f-inbox"),
         };
         public List<(long Seq, string FolderId, JsonObject Message)> Messages = new();
     }
 
-    private const string MeName = "Test User", MeAddress = "user@example.test";
-
     public static void Map(WebApplication app)
     {
         var me = app.MapGroup("/v1.0/me");
-        me.MapGet("", (HttpRequest r) => With(r, _ => Results.Json(new { displayName = MeName, mail = MeAddress, userPrincipalName = MeAddress })));
+        me.MapGet("", (HttpRequest r) => With(r, box => Results.Json(new { displayName = box.Name, mail = box.Address, userPrincipalName = box.Address })));
         me.MapGet("/mailFolders", (HttpRequest r) => With(r, box => Page(r, box.Folders.Where(f => f.Parent == null).Select(f => FolderJson(box, f)))));
         me.MapGet("/mailFolders/{id}", (HttpRequest r, string id) => With(r, box =>
             Find(box, id) is { } f ? Results.Json(FolderJson(box, f)) : NotFound("ErrorFolderNotFound", "The specified folder could not be found in the store.")));
         me.MapGet("/mailFolders/{id}/childFolders", (HttpRequest r, string id) => With(r, box =>
             Page(r, box.Folders.Where(f => f.Parent == Find(box, id)?.Id).Select(f => FolderJson(box, f)))));
+        me.MapPost("/mailFolders/{id}/childFolders", (HttpRequest r, string id, JsonObject folder) => With(r, box =>
+        {
+            if (Find(box, id) is not { } parent) return NotFound("ErrorFolderNotFound", "No such folder.");
+            var child = new Folder("f-" + Guid.NewGuid().ToString("N")[..8], folder["displayName"]?.GetValue<string>() ?? "", null, parent.Id);
+            box.Folders.Add(child);
+            return Results.Json(FolderJson(box, child), statusCode: 201);
+        }));
         me.MapPost("/mailFolders/{id}/messages", (HttpRequest r, string id, JsonObject message) => With(r, box =>
             Find(box, id) is { } f ? Results.Json(Add(box, f.Id, message), statusCode: 201) : NotFound("ErrorFolderNotFound", "No such folder.")));
         me.MapGet("/mailFolders/{id}/messages/delta", (HttpRequest r, string id) => With(r, box => Delta(r, box, Find(box, id))));
@@ -79,11 +85,11 @@ public static class Graph
     private static IResult With(HttpRequest r, Func<Mailbox, IResult> answer)
     {
         var auth = r.Headers.Authorization.ToString();
-        if (!auth.StartsWith("Bearer ", StringComparison.Ordinal) || auth.Length <= 7)
-            return Results.Json(new { error = new { code = "InvalidAuthenticationToken", message = "Access token is empty." } }, statusCode: 401);
+        if (!auth.StartsWith("Bearer ", StringComparison.Ordinal) || SignIn.UserOf(auth[7..]) is not { } user)
+            return Results.Json(new { error = new { code = "InvalidAuthenticationToken", message = "Access token validation failure." } }, statusCode: 401);
         lock (Mailboxes)
         {
-            if (!Mailboxes.TryGetValue(auth[7..], out var box)) Mailboxes[auth[7..]] = box = new Mailbox();
+            if (!Mailboxes.TryGetValue(user.Address, out var box)) Mailboxes[user.Address] = box = new Mailbox(user.Name, user.Address);
             return answer(box);
         }
     }
@@ -101,7 +107,7 @@ public static class Graph
         var seq = ++box.Sequence;
         var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
         message["id"] = "msg-" + seq + "-" + Guid.NewGuid().ToString("N")[..8];
-        if (fromMe) (message["from"], message["sender"]) = (Address(MeName, MeAddress), Address(MeName, MeAddress));
+        if (fromMe) (message["from"], message["sender"]) = (Address(box.Name, box.Address), Address(box.Name, box.Address));
         message["internetMessageId"] ??= "<" + Guid.NewGuid().ToString("N") + "@stub.graph>";
         message["conversationId"] ??= "conv-" + Guid.NewGuid().ToString("N");
         message["sentDateTime"] ??= now;

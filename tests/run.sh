@@ -17,10 +17,13 @@ export TW_SERVERS_DIR="$(mktemp -d)" XDG_DATA_HOME="$(mktemp -d)"
 stubs=""
 trap 'kill $stubs 2>/dev/null || true; bash tests/servers.sh stop "$TW_SERVERS_DIR"; rm -rf "$XDG_DATA_HOME" "$TW_SERVERS_DIR"' EXIT
 bash tests/servers.sh start "$TW_SERVERS_DIR"
-# The stand-ins in stubs/ for the services that can't be reached from here (Claude, Microsoft Graph), and where
-# the app and the tests find them.
-dotnet stubs/bin/Debug/net10.0/ThreadWeaver.Stubs.dll --urls http://127.0.0.1:10080 > "$TW_SERVERS_DIR/stubs.log" 2>&1 &
+# The stand-ins in stubs/ for the services that can't be reached from here (Claude, Microsoft's sign-in and
+# Graph), and where the app and the tests find them: Claude at its base URL, Microsoft through the stand-ins'
+# HTTPS proxy and certificate, with the stand-in browser first on PATH to finish the sign-in.
+dotnet stubs/bin/Debug/net10.0/ThreadWeaver.Stubs.dll --urls "http://127.0.0.1:10080;https://127.0.0.1:10443" \
+  --proxy 127.0.0.1:10081 --certificate "$TW_SERVERS_DIR/stubs.pem" > "$TW_SERVERS_DIR/stubs.log" 2>&1 &
 stubs=$!
 export ANTHROPIC_BASE_URL=http://127.0.0.1:10080 TW_STUBS_URL=http://127.0.0.1:10080
-for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/10080) 2>/dev/null && break; sleep 0.1; done
+export HTTPS_PROXY=http://127.0.0.1:10081 SSL_CERT_FILE="$TW_SERVERS_DIR/stubs.pem" PATH="$PWD/stubs/browser:$PATH"
+for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/10081) 2>/dev/null && break; sleep 0.1; done
 dbus-run-session -- sh -c 'printf threadweaver | gnome-keyring-daemon --unlock --components=secrets >/dev/null && dotnet test ThreadWeaver.slnx --no-build'

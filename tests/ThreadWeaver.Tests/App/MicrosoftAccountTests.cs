@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using ThreadWeaver.App.Services;
 using ThreadWeaver.App.ViewModels;
 using ThreadWeaver.Core;
 using ThreadWeaver.Sync;
@@ -6,7 +7,7 @@ using Xunit;
 
 namespace ThreadWeaver.Tests.App;
 
-/// <summary>Microsoft accounts from Settings ▸ Accounts. Microsoft's sign-in can't be reached from here, so it is followed to where it fails.</summary>
+/// <summary>Microsoft accounts from Settings ▸ Accounts, against the sign-in and Graph stand-ins the test run starts.</summary>
 public sealed class MicrosoftAccountTests
 {
     [AvaloniaFact]
@@ -44,25 +45,46 @@ public sealed class MicrosoftAccountTests
     }
 
     [AvaloniaFact]
-    public async Task A_microsoft_account_offers_sign_in_again_and_is_removed_with_its_mail()
+    public async Task A_microsoft_account_signs_in_syncs_replies_sends_and_is_signed_out_when_removed()
     {
         using var desk = new Desk();
-        long id = desk.Mail.Store.AddAccount("graph", "user@example.test", "user@example.test");
-        desk.Mail.Store.SetAccountSettings(id, new GraphAccountSettings { ClientId = desk.Mail.GraphClientId, HomeAccountId = "uid.tid", Address = "user@example.test" }.ToJson());
-        desk.Mail.Store.Add(new IncomingMessage
-        {
-            AccountId = id, InternetMessageId = "g1@t", SourceRef = "graph:msg-1", Date = new DateTime(2026, 12, 1),
-            From = new MailAddress("Ann", "ann@example.test"), To = { new MailAddress("", "user@example.test") }, Subject = "Hello", Body = "Hi.",
-        });
         var settings = new SettingsViewModel(desk.Vm);
+        await settings.SignInMicrosoftAsync(null);
+        Assert.Equal("This client ID isn't registered for that kind of account. Check the client ID in Settings ▸ Accounts.", settings.MicrosoftStatus);
+        Assert.Empty(desk.Mail.Store.Accounts());
+
+        // The stand-in signs its own user in; their mailbox is given a message first.
+        var token = GraphStub.Token("user@example.test");
+        GraphStub.Add(token, "inbox", "ann@example.test", "Roof repair", "Can you come Monday?", new DateTime(2026, 12, 1, 9, 0, 0, DateTimeKind.Utc));
+        settings.GraphClientId = "11111111-2222-3333-4444-555555555555";
+        await settings.SignInMicrosoftAsync(null);
+        Assert.Null(settings.MicrosoftStatus);
         var row = settings.Accounts.Single();
         Assert.True(row.CanSignIn && row.CanSync && !row.CanEdit);
-        Assert.Equal("Microsoft · 1 emails · user@example.test", row.Detail);
+        Assert.Equal("Microsoft · 1 emails · user@example.test", new SettingsViewModel(desk.Vm).Accounts.Single().Detail);
+        desk.Vm.OpenTopic("Roof repair");
+        var conversation = desk.Vm.SelectedConversation!;
+        Assert.Equal("Can you come Monday?", conversation.Items.OfType<MessageBubbleViewModel>().Single().Text);
 
+        // Sending asks for the Mail.Send consent once; what Graph filed in Sent Items comes back with the sync.
+        conversation.DraftText = "Monday works.";
+        await conversation.SendCommand.ExecuteAsync(null);
+        Assert.Equal("Sent.", conversation.SendStatus);
+        var sent = await desk.Mail.SendNewAsync(row.Id, [new MailAddress("Bob", "bob@example.test")], "Paint", "Which colour?", null);
+        Assert.Equal("Sent Items", desk.Mail.Store.LoadConversation(sent)!.Messages.Single().FolderPath);
+        var roof = desk.Mail.Store.LoadConversation(conversation.Id)!.Messages;
+        Assert.Equal(new[] { "Can you come Monday?", "Monday works." }, roof.Select(m => m.Text));
+        Assert.True(roof[1].FromMe);
+
+        // Started again, the app syncs with the sign-in it cached.
+        GraphStub.Add(token, "inbox", "ann@example.test", "RE: Roof repair", "See you then.", new DateTime(2026, 12, 2, 9, 0, 0, DateTimeKind.Utc));
+        using (var again = new MailService(desk.Dir.File("data")))
+            Assert.Equal(1, (await again.SyncAsync(row.Id, null)).Added);
+
+        var home = GraphAccountSettings.FromJson(desk.Mail.Store.Account(row.Id)!.Settings)!.HomeAccountId!;
         row.RemoveCommand.Execute(null);
         Assert.Empty(desk.Mail.Store.Accounts());
         Assert.Empty(settings.Accounts);
-        await TestApp.Settle(50);
-        Assert.True(desk.Vm.ShowWelcome);
+        await Assert.ThrowsAsync<SignInRequiredException>(() => new GraphAuth(settings.GraphClientId, desk.Dir.File("msal")).TokenAsync(home, CancellationToken.None));
     }
 }

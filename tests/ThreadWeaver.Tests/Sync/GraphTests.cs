@@ -12,13 +12,14 @@ public sealed class GraphTests : IDisposable
     private static readonly DateTime Day = new(2026, 12, 1, 9, 0, 0, DateTimeKind.Utc);
     private readonly TempFolder _dir = new();
     private readonly MailStore _store;
-    private readonly string _token = "token-" + Guid.NewGuid().ToString("N");
+    private readonly string _user = "g" + Guid.NewGuid().ToString("N")[..8] + "@example.test", _token;
     private readonly long _account;
 
     public GraphTests()
     {
+        _token = GraphStub.Token(_user);
         _store = new MailStore(_dir.File("threadweaver.db"));
-        _account = _store.AddAccount("graph", "user@example.test", "user@example.test");
+        _account = _store.AddAccount("graph", _user, _user);
     }
 
     public void Dispose() { _store.Dispose(); _dir.Dispose(); }
@@ -26,15 +27,11 @@ public sealed class GraphTests : IDisposable
     private SyncResult Sync() => GraphSyncer.SyncAsync(_store, _account, GraphStub.Client(_token), null, CancellationToken.None).Result;
 
     [Fact]
-    public async Task Sync_reads_the_mail_folders_threads_by_conversation_marks_bulk_and_then_takes_only_the_delta()
+    public void Sync_reads_the_mail_folders_threads_by_conversation_marks_bulk_and_then_takes_only_the_delta()
     {
-        var g = GraphStub.Client(_token);
-        var me = await GraphSyncer.ProfileAsync(g, CancellationToken.None);
-        Assert.Equal(("Test User", "user@example.test"), (me.DisplayName, me.Address));
-
         GraphStub.Add(_token, "inbox", "ann@example.test", "Roof repair", "Can you come Monday?", Day, "c1");
-        GraphStub.Add(_token, "sentitems", "user@example.test", "RE: Roof repair", "Monday works.", Day.AddHours(1), "c1");
-        GraphStub.Add(_token, "f-projects", "bob@example.test", "Kitchen plans", "Drawings attached.", Day);
+        GraphStub.Add(_token, "sentitems", _user, "RE: Roof repair", "Monday works.", Day.AddHours(1), "c1");
+        GraphStub.Add(_token, GraphStub.AddFolder(_token, "inbox", "Projects"), "bob@example.test", "Kitchen plans", "Drawings attached.", Day);
         GraphStub.Add(_token, "inbox", "deals@shop.example", "Winter sale", "Everything half price.", Day, classification: "other");
         GraphStub.Add(_token, "junkemail", "spam@x.example", "You won", "Claim now.", Day);
 
@@ -70,30 +67,11 @@ public sealed class GraphTests : IDisposable
     }
 
     [Fact]
-    public async Task New_mail_and_replies_go_out_through_graph_and_come_back_with_the_next_sync()
+    public async Task A_reply_to_a_message_graph_no_longer_has_is_an_error()
     {
-        GraphStub.Add(_token, "inbox", "ann@example.test", "Fence", "The fence is down.", Day, "c-fence");
-        Sync();
-        var g = GraphStub.Client(_token);
-        var original = _store.LoadConversation(_store.ConversationsForAccount(_account, "fence", 5).Single().Id)!;
-        await MailSender.SendGraphAsync(g, new OutgoingReply
+        await Assert.ThrowsAsync<GraphException>(() => MailSender.SendGraphAsync(GraphStub.Client(_token), new OutgoingReply
         {
-            From = new MailAddress("", "user@example.test"), To = { new MailAddress("Ann", "ann@example.test") }, Subject = "Fence",
-            Text = "I'll fix it Saturday.", GraphReplyToId = original.Messages[0].SourceRef["graph:".Length..],
-        }, CancellationToken.None);
-        await MailSender.SendGraphAsync(g, new OutgoingReply
-        {
-            From = new MailAddress("", "user@example.test"), To = { new MailAddress("Bob", "bob@example.test") }, Subject = "Paint", Text = "Which colour?",
-        }, CancellationToken.None);
-
-        Assert.Equal(2, Sync().Added);
-        var fence = _store.LoadConversation(original.Id)!;
-        Assert.Equal(new[] { "The fence is down.", "I'll fix it Saturday." }, fence.Messages.Select(m => m.Text));
-        Assert.True(fence.Messages[1].FromMe);
-        Assert.Equal("Sent Items", _store.LoadConversation(_store.ConversationsForAccount(_account, "paint", 5).Single().Id)!.Messages[0].FolderPath);
-        await Assert.ThrowsAsync<GraphException>(() => MailSender.SendGraphAsync(g, new OutgoingReply
-        {
-            From = new MailAddress("", "user@example.test"), To = { new MailAddress("", "ann@example.test") }, Text = "x", GraphReplyToId = "gone",
+            From = new MailAddress("", _user), To = { new MailAddress("", "ann@example.test") }, Text = "x", GraphReplyToId = "gone",
         }, CancellationToken.None));
     }
 
