@@ -8,7 +8,8 @@ namespace ThreadWeaver.Sync;
 /// <summary>
 /// Passwords and keys, kept out of the store. On Windows they go to the Credential Manager; elsewhere
 /// to the desktop keyring (the Secret Service, e.g. gnome-keyring), reached through libsecret's
-/// secret-tool. Where no keyring answers, the calls throw PlatformNotSupportedException.
+/// secret-tool. Where no keyring answers, Save and Load throw PlatformNotSupportedException, and Delete
+/// has nothing to remove.
 /// </summary>
 public static class SecretStore
 {
@@ -28,7 +29,7 @@ public static class SecretStore
     public static void Delete(string target)
     {
         if (OperatingSystem.IsWindows()) Windows.Delete(target);
-        else SecretTool(null, "clear", "target", target);
+        else try { SecretTool(null, "clear", "target", target); } catch (PlatformNotSupportedException) { }
     }
 
     /// <summary>Standard output, or null when secret-tool found nothing (exit code 1 and no complaint).</summary>

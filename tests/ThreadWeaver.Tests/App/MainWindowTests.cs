@@ -83,6 +83,17 @@ public sealed class MainWindowTests
         var accounts = desk.Vm.SidebarItems.OfType<AccountRowViewModel>().ToList();
         Assert.Equal(new[] { ("Sample mail", "Imported · 5 people"), ("more", "Imported · 1 person") }, accounts.Select(a => (a.Name, a.Subtitle)));
         Assert.Contains("Zoe", desk.Vm.SidebarItems.OfType<PersonRowViewModel>().Select(p => p.Name).Last(), StringComparison.OrdinalIgnoreCase);
+
+        // Removed while no keyring answers: a files account has no password there to delete.
+        var bus = Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS");
+        try
+        {
+            Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", "unix:path=/nonexistent/bus");
+            new SettingsViewModel(desk.Vm).Accounts.Single(a => a.Name == "more").RemoveCommand.Execute(null);
+        }
+        finally { Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", bus); }
+        Assert.Equal(new[] { "Sample mail" }, desk.Mail.Store.Accounts().Select(a => a.Name));
+        Assert.DoesNotContain(desk.Vm.SidebarItems.OfType<PersonRowViewModel>(), p => p.Name.Contains("Zoe", StringComparison.OrdinalIgnoreCase));
     }
 
     [AvaloniaFact]
