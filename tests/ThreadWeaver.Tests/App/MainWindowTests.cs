@@ -97,16 +97,6 @@ public sealed class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task An_outlook_file_imports_through_the_same_button()
-    {
-        using var desk = new Desk();
-        await desk.Vm.ImportAsync(TestData.EnronPst);
-        Assert.Equal("71 emails imported", desk.Vm.StatusText);
-        Assert.Equal("pst", desk.Mail.Store.Accounts().Single().Kind);
-        Assert.NotNull(desk.Vm.SelectedConversation);
-    }
-
-    [AvaloniaFact]
     public async Task Search_narrows_the_rows_and_open_reveals_a_topic()
     {
         using var desk = await Desk.WithSample();

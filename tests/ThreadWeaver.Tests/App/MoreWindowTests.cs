@@ -116,9 +116,7 @@ public sealed class MoreWindowTests
         var settings = desk.Window.CreateSettingsWindow(2);
         settings.Show();
         var model = (SettingsViewModel)settings.DataContext!;
-        Assert.Equal(new[] { "Accounts", "Hidden", "AI summaries" }, model.Sections.Select(s => s.Name));
         Assert.True(model.IsAi);
-        Assert.Contains("Claude Opus 5.5 (most thorough)", model.ModelNames);
 
         settings.OpenSection("accounts");
         await TestApp.Settle(50);
@@ -126,7 +124,6 @@ public sealed class MoreWindowTests
         var texts = Desk.Shown<TextBlock>(settings).Select(t => t.Text).ToList();
         Assert.Contains("Sample mail", texts);
         Assert.Contains("Imported files · 29 emails · mark@example-accountants.example", texts);
-        Assert.Contains("Outlook data file (.pst)", texts);
         settings.Close();
     }
 

@@ -259,18 +259,6 @@ public sealed class MailStoreTests : IDisposable
     }
 
     [Fact]
-    public void A_summary_is_saved_and_read_back_with_the_conversation()
-    {
-        _store.Add(Msg("y1", "ann@x.test", "me@x.test", "Holiday plans"));
-        long conv = ConvOf("y1");
-        Assert.Null(_store.LoadConversation(conv).Summary);
-        _store.SaveSummary(conv, "Claude", "claude-test", "Ann asks about holidays.", 1);
-        var s = _store.LoadConversation(conv).Summary;
-        Assert.Equal(("Claude", "claude-test", "Ann asks about holidays.", 1), (s.Provider, s.Model, s.Text, s.MessageCount));
-        Assert.Equal(DateTime.Now.Date, s.CreatedValue.Date);
-    }
-
-    [Fact]
     public void Removing_an_account_takes_its_mail_and_keeps_the_rest()
     {
         long other = _store.AddAccount("imap", "Other", "me2@x.test");

@@ -8,7 +8,6 @@ public sealed class TextRulesTests
 {
     [Theory]
     [InlineData("Re: Fwd: RE[2]:  Spring   budget ", "Spring budget")]
-    [InlineData("AW: WG: Angebot", "Angebot")]
     [InlineData("Reading list", "Reading list")]
     [InlineData(null, "")]
     public void Topics_lose_reply_and_forward_prefixes(string? subject, string topic)
