@@ -49,12 +49,7 @@ public static class SecretStore
             process.StandardInput.Close();
             var output = process.StandardOutput.ReadToEndAsync();
             var error = process.StandardError.ReadToEndAsync();
-            // A keyring that wants its password typed in would otherwise wait here for ever.
-            if (!process.WaitForExit(20000))
-            {
-                process.Kill(true);
-                throw new PlatformNotSupportedException("The keyring didn't answer.");
-            }
+            process.WaitForExit();
             if (process.ExitCode == 0) return output.Result;
             if (error.Result.Trim().Length == 0) return null;
             throw new PlatformNotSupportedException("No keyring answered: " + error.Result.Trim());

@@ -65,25 +65,17 @@ public sealed class ServerSettings
         return SignIn(new SmtpClient(), host, port, security, password, cancel);
     }
 
-    /// <summary>A connected, signed-in client; one that fails is closed before the error is passed on.</summary>
+    /// <summary>A connected, signed-in client.</summary>
     private T SignIn<T>(T client, string host, int port, ServerSecurity security, string password, CancellationToken cancel)
         where T : MailKit.MailService
     {
-        try
+        client.Connect(host, port, security switch
         {
-            client.Connect(host, port, security switch
-            {
-                ServerSecurity.SslOnConnect => SecureSocketOptions.SslOnConnect,
-                ServerSecurity.StartTls => SecureSocketOptions.StartTls,
-                _ => SecureSocketOptions.None,
-            }, cancel);
-            client.Authenticate(UserName, password, cancel);
-            return client;
-        }
-        catch
-        {
-            client.Dispose();
-            throw;
-        }
+            ServerSecurity.SslOnConnect => SecureSocketOptions.SslOnConnect,
+            ServerSecurity.StartTls => SecureSocketOptions.StartTls,
+            _ => SecureSocketOptions.None,
+        }, cancel);
+        client.Authenticate(UserName, password, cancel);
+        return client;
     }
 }
