@@ -42,10 +42,10 @@ public partial class MainWindow : Window
             Height = 14
         };
 
-        var unhideItem = new MenuItem();
-        unhideItem.Bind(MenuItem.HeaderProperty, new Binding("HideDomainHeader"));
-        unhideItem.Bind(MenuItem.CommandProperty, new Binding("HideDomainCommand"));
-        unhideItem.Bind(Visual.IsVisibleProperty, new Binding("CanHideDomain"));
+        var hideDomainItem = new MenuItem();
+        hideDomainItem.Bind(MenuItem.HeaderProperty, new Binding("HideDomainHeader"));
+        hideDomainItem.Bind(MenuItem.CommandProperty, new Binding("HideDomainCommand"));
+        hideDomainItem.Bind(Visual.IsVisibleProperty, new Binding("CanHideDomain"));
 
         var contextMenu = new ContextMenu();
         grid.ContextMenu = contextMenu;
@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         // list, which takes the menu away with the row.
         grid.PointerPressed += (_, e) => e.Handled = e.GetCurrentPoint(grid).Properties.IsRightButtonPressed;
         contextMenu.Items.Add(hideItem);
-        contextMenu.Items.Add(unhideItem);
+        contextMenu.Items.Add(hideDomainItem);
 
         // A fixed 38 by 38 box keeps column 0 the same width whatever the number of avatars.
         var avatars = new ItemsControl

@@ -50,17 +50,17 @@ public partial class MainWindow : Window
         row.Bind(Border.BorderBrushProperty, new Binding("AccentBrush"));
 
         // Context menu
-        var excludeItem = new MenuItem { Icon = CreateIcon("IconEyeOff", 14) };
-        excludeItem.Bind(MenuItem.HeaderProperty, new Binding("Owner.HidePersonHeader"));
-        excludeItem.Bind(MenuItem.CommandProperty, new Binding("Owner.HidePersonCommand"));
+        var hidePersonItem = new MenuItem { Icon = CreateIcon("IconEyeOff", 14) };
+        hidePersonItem.Bind(MenuItem.HeaderProperty, new Binding("Owner.HidePersonHeader"));
+        hidePersonItem.Bind(MenuItem.CommandProperty, new Binding("Owner.HidePersonCommand"));
         // Hiding the person and hiding their whole domain have separate visibility bindings; the
         // domain item shows only where the domain isn't a shared provider.
-        excludeItem.Bind(Visual.IsVisibleProperty, new Binding("Owner.CanHide"));
+        hidePersonItem.Bind(Visual.IsVisibleProperty, new Binding("Owner.CanHide"));
 
-        var includeItem = new MenuItem();
-        includeItem.Bind(MenuItem.HeaderProperty, new Binding("Owner.HideDomainHeader"));
-        includeItem.Bind(MenuItem.CommandProperty, new Binding("Owner.HideDomainCommand"));
-        includeItem.Bind(Visual.IsVisibleProperty, new Binding("Owner.CanHideDomain"));
+        var hideDomainItem = new MenuItem();
+        hideDomainItem.Bind(MenuItem.HeaderProperty, new Binding("Owner.HideDomainHeader"));
+        hideDomainItem.Bind(MenuItem.CommandProperty, new Binding("Owner.HideDomainCommand"));
+        hideDomainItem.Bind(Visual.IsVisibleProperty, new Binding("Owner.CanHideDomain"));
 
         var whyItem = new MenuItem
         {
@@ -77,8 +77,8 @@ public partial class MainWindow : Window
         mergeItem.Click += OnMergeClick;
 
         var menu = new ContextMenu();
-        menu.Items.Add(excludeItem);
-        menu.Items.Add(includeItem);
+        menu.Items.Add(hidePersonItem);
+        menu.Items.Add(hideDomainItem);
         menu.Items.Add(new Separator());
         menu.Items.Add(whyItem);
         menu.Items.Add(mergeItem);

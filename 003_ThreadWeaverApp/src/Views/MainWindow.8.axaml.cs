@@ -9,9 +9,9 @@ namespace ThreadWeaver.App.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds one conversation card from bindings only. Every path is resolved by name against the
-    /// card's DataContext at runtime, so renaming a view-model property silently breaks the
-    /// binding.
+    /// Builds one inspector row (an email and how it joined the conversation) from bindings only.
+    /// Every path is resolved by name against the card's DataContext at runtime, so renaming a
+    /// view-model property silently breaks the binding.
     /// </summary>
     private static Control BuildInspectorRow()
     {
@@ -39,13 +39,13 @@ public partial class MainWindow : Window
         header.Children.Add(sender);
         header.Children.Add(date);
 
-        var recipients = new TextBlock
+        var subject = new TextBlock
         {
             FontSize = 12.5,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        recipients.Classes.Add("muted");
-        recipients.Bind(TextBlock.TextProperty, new Binding("Subject"));
+        subject.Classes.Add("muted");
+        subject.Bind(TextBlock.TextProperty, new Binding("Subject"));
 
         var badgeText = new TextBlock
         {
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
             Spacing = 5
         };
         content.Children.Add(header);
-        content.Children.Add(recipients);
+        content.Children.Add(subject);
         content.Children.Add(badge);
         content.Children.Add(body);
         content.Children.Add(headers);
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
             Child = content
         };
         card.Classes.Add("card");
-        // The same AccentBrush colours both the badge and this border. The 3-pixel left edge forms
+        // The same BadgeBrush colours both the badge and this border. The 3-pixel left edge forms
         // the accent stripe.
         card.Bind(Border.BorderBrushProperty, new Binding("BadgeBrush"));
         return card;

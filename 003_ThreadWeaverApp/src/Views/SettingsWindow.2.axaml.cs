@@ -29,14 +29,14 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>One row in the list of sections down the side: an icon and its name.</summary>
-    internal static IDataTemplate AccountKindTemplate { get; } =
-        new FuncDataTemplate<SettingsSection>((_, _) => BuildAccountKindRow());
+    internal static IDataTemplate SectionTemplate { get; } =
+        new FuncDataTemplate<SettingsSection>((_, _) => BuildSectionRow());
 
     /// <summary>One connected account: its name and status, and the buttons that act on it.</summary>
     internal IDataTemplate ConnectedAccountTemplate =>
         new FuncDataTemplate<ConnectedAccountViewModel>((_, _) => BuildConnectedAccountRow());
 
-    private static Control BuildAccountKindRow()
+    private static Control BuildSectionRow()
     {
         var row = new StackPanel
         {
@@ -60,7 +60,7 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>
-    /// This is an instance method, not static like the account-kind row, because the Edit button's
+    /// This is an instance method, not static like the section row, because the Edit button's
     /// Click handler is wired to this window's own OnEditAccountClick.
     /// </summary>
     private Control BuildConnectedAccountRow()

@@ -10,7 +10,7 @@ public partial class SettingsWindow : Window
     public SettingsWindow()
     {
         InitializeComponent();
-        SectionList.ItemTemplate = AccountKindTemplate;
+        SectionList.ItemTemplate = SectionTemplate;
         AccountList.ItemTemplate = ConnectedAccountTemplate;
         KindList.ItemTemplate = new FuncDataTemplate<AccountKindViewModel>((_, _) => BuildSourceKindCard());
     }
