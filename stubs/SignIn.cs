@@ -137,7 +137,7 @@ public static class SignIn
         .Where(w => w.Length > 0).Select(w => char.ToUpperInvariant(w[0]) + w[1..]));
 
     private static IResult Error(string error, string description, string? suberror) =>
-        Results.Json(new { error, error_description = description, error_codes = new[] { int.Parse(description[6..description.IndexOf(':')]) }, suberror }, statusCode: 400);
+        Results.Json(new { error, error_description = description, suberror }, statusCode: 400);
 
     private static string Jwt(JsonObject claims) => Base64Url(new JsonObject { ["typ"] = "JWT", ["alg"] = "none" }) + "." + Base64Url(claims) + ".";
 

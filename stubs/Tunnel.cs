@@ -24,8 +24,6 @@ public static class Tunnel
         var names = new SubjectAlternativeNameBuilder();
         foreach (var host in Hosts) names.AddDnsName(host);
         request.CertificateExtensions.Add(names.Build());
-        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
         using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
         File.WriteAllText(pemFile, made.ExportCertificatePem() + "\n");
         return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
