@@ -154,7 +154,7 @@ public static class FileImporter
             // mbox.
             return s.Read(marker, 0, 5) == 5 && Encoding.ASCII.GetString(marker) == "From ";
         }
-        catch (IOException) { return false; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
     }
 
     // ----- reading -----
