@@ -141,10 +141,11 @@ public sealed class MailService : IDisposable
     {
         var folder = Path.Combine(DataFolder, SampleAccountName);
         SampleData.SampleMailbox.Write(folder);
-        // Runs only if the import completed; a failed or cancelled import faults or cancels the
-        // returned task instead, and the summaries are not written.
+        // A failed import faults the returned task with its own error, and the summaries are not
+        // written.
         return ImportAsync(folder, progress, CancellationToken.None).ContinueWith(t =>
         {
+            t.GetAwaiter().GetResult();
             // The sample's stories say what they're about, so the conversation
             // list has something to tell them apart by.
             foreach (var story in SampleData.SampleMail.Build().Where(f => !string.IsNullOrEmpty(f.Summary)))
@@ -159,7 +160,7 @@ public sealed class MailService : IDisposable
                     Store.SaveSummary(found.Id, "Sample", "Sample text, not generated", story.Summary, found.MessageCount - 1);
             }
             return t.Result;
-        }, TaskContinuationOptions.OnlyOnRanToCompletion);
+        });
     }
 
     /// <summary>

@@ -159,6 +159,6 @@ internal static class Shell
         // would fail on.
         if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path)) return;
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-        { FileName = path, UseShellExecute = true });
+        { FileName = path, UseShellExecute = true })?.Dispose();
     }
 }
