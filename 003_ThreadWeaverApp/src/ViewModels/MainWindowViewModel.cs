@@ -177,7 +177,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IConversatio
         {
             // This is captured before the job runs, so that the first import opens a conversation
             // automatically.
-            var wasEmpty = !SidebarItems.OfType<ConversationRowViewModel>().Any();
+            var wasEmpty = !HasMail;
             var message = await job(progress);
             Rebuild();
             if (wasEmpty || SelectedConversation is null) OpenFirst();

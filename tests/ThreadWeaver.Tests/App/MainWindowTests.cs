@@ -74,8 +74,17 @@ public sealed class MainWindowTests
         var mail = desk.Dir.File("more");
         Sync.Eml.Write(Path.Combine(mail, "a.eml"), Sync.Eml.Message("x1@t", "zoe@z.test", "mark@example-accountants.example", "Allotment plot", "Plot 12 is free.", new DateTime(2026, 11, 1)));
         File.WriteAllText(Path.Combine(mail, "bad.eml"), "");
+        // The conversation being read stays open through a job while its person is folded away.
+        desk.Vm.OpenTopic("Year-end");
+        foreach (var person in desk.Vm.SidebarItems.OfType<PersonRowViewModel>().Where(p => p.IsExpanded).ToList())
+        {
+            desk.Vm.SelectedSidebarItem = person;
+            await TestApp.Settle(100);
+        }
+        Assert.Empty(desk.Vm.SidebarItems.OfType<ConversationRowViewModel>());
 
         await desk.Vm.ImportAsync(mail);
+        Assert.StartsWith("Year-end", desk.Vm.SelectedConversation!.Topic);
         Assert.Equal("1 emails imported, 1 couldn't be read", desk.Vm.StatusText);
         await desk.Vm.ImportAsync(mail);
         Assert.Equal("0 emails imported (1 already here), 1 couldn't be read", desk.Vm.StatusText);
