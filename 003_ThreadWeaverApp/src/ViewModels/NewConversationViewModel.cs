@@ -159,7 +159,9 @@ public sealed partial class NewConversationViewModel : ObservableObject
         var t = ToText ?? "";
         int i = Math.Max(t.LastIndexOf(','), t.LastIndexOf(';'));
         var head = i < 0 ? "" : t.Substring(0, i + 1) + " ";
-        ToText = head + (string.IsNullOrWhiteSpace(s.Person.Name) ? s.Person.Address : s.Person.Name + " <" + s.Person.Address + ">") + ", ";
+        // A name with a comma or semicolon in it would read back as two recipients, so the address goes alone.
+        ToText = head + (string.IsNullOrWhiteSpace(s.Person.Name) || s.Person.Name.IndexOfAny(new[] { ',', ';' }) >= 0
+            ? s.Person.Address : s.Person.Name + " <" + s.Person.Address + ">") + ", ";
     }
 }
 

@@ -126,6 +126,7 @@ public sealed class ServerAccountTests
         using (var empty = new Desk())
             Assert.True(((NewConversationViewModel)empty.Window.CreateNewConversationWindow().DataContext!).HasNoAccounts);
 
+        Servers.Append("compose", "INBOX", Message("b1@compose", "\"Stone, Bob\" <bob@example.test>", "compose@example.test", "Boat trip", "Saturday?", Day));
         var (desk, id) = await WithMailbox("compose");
         using var _ = desk;
         var opened = desk.Window.NewConversationAsync();
@@ -138,12 +139,16 @@ public sealed class ServerAccountTests
         var suggestion = Assert.Single(model.Suggestions);
         suggestion.PickCommand.Execute(null);
         Assert.Equal("Ann Lee <ann@example.test>, ", model.ToText);
+        // A name with a comma in it would read as two recipients; the address goes alone.
+        model.ToText += "bob";
+        Assert.Single(model.Suggestions).PickCommand.Execute(null);
+        Assert.Equal("Ann Lee <ann@example.test>, bob@example.test, ", model.ToText);
         model.Subject = "Allotment";
         model.Body = "Plot 12 is free.";
         await model.SendCommand.ExecuteAsync(null);
         await opened;
 
-        Assert.Single(Servers.Received("Plot 12 is free."));
+        Assert.Equal(2, Assert.Single(Servers.Received("Plot 12 is free.")).To.Mailboxes.Count());
         Assert.Equal("Allotment", desk.Vm.SelectedConversation!.Topic);
         Assert.Equal("Sent. The new conversation is open.", desk.Vm.StatusText);
     }
