@@ -986,10 +986,11 @@ CREATE INDEX IF NOT EXISTS conversations_account_topic ON conversations(account_
                     if (a.Key.Length > 0) people.Add(a.Key);
             }
             q.Reset();
-            // A conversation with no messages left is removed along with its summary.
+            // A conversation with no messages left is removed along with its summary and its splits.
             if (count == 0)
             {
                 _w.Run("DELETE FROM summaries WHERE conv_id=?", convId);
+                _w.Run("DELETE FROM conv_splits WHERE a=? OR b=?", convId, convId);
                 _w.Run("DELETE FROM conversations WHERE id=?", convId);
                 return;
             }

@@ -264,11 +264,19 @@ public sealed class MailStoreTests : IDisposable
         long other = _store.AddAccount("imap", "Other", "me2@x.test");
         _store.Add(Msg("k1", "ann@x.test", "me@x.test", "Keep me"));
         _store.Add(Message("k2", "bob@x.test", "me2@x.test", "Remove me", "Bye.", account: other));
+        _store.Add(Message("k3", "me2@x.test", "bob@x.test", "Re: Remove me", "Bye then.", Day.AddHours(1), "k2", account: other));
+        var removing = _store.ConversationOf(other, "k2");
+        _store.SplitConversation(removing, _store.LoadConversation(removing).Messages[1].Id);
 
-        Assert.Equal(1, _store.RemoveAccount(other));
+        Assert.Equal(2, _store.RemoveAccount(other));
         Assert.Equal(new[] { _account }, _store.Accounts().Select(a => a.Id));
         Assert.Equal(new[] { "Keep me" }, _store.ConversationsForAccount(_account, "", 10).Select(h => h.Topic));
         _store.Counts(out int conversations, out _);
         Assert.Equal(1, conversations);
+
+        // The split went with it: the conversations that come next are not held apart.
+        _store.Add(Msg("n1", "cy@x.test", "me@x.test", "Fresh start"));
+        _store.Add(Msg("n2", "di@x.test", "me@x.test", "Another start", date: Day.AddDays(2)));
+        Assert.DoesNotContain(_store.Inspect(ConvOf("n1")).Notes, n => n.Contains("split it apart"));
     }
 }
