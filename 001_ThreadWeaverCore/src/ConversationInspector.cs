@@ -44,7 +44,7 @@ namespace ThreadWeaver.Core
     public static class ConversationInspector
     {
         /// <summary>
-        /// One joined email, read off the fragment columns rather than the
+        /// One joined email, read off the message's own columns rather than the
         /// materialised record so that a trace doesn't have to load every body
         /// in the chain just to see how two emails attach.
         /// </summary>
@@ -173,7 +173,7 @@ namespace ThreadWeaver.Core
             var when = Dates.Parse(r.Date);
             // Your own addresses are excluded, so sharing only yourself never justifies a subject
             // join.
-            var mine = new HashSet<string>(People(r).Where(k => !me.Contains(k)));
+            var others = new HashSet<string>(People(r).Where(k => !me.Contains(k)));
 
             // Only earlier rows are searched, nearest first, so the link names the closest prior
             // email.
@@ -187,7 +187,7 @@ namespace ThreadWeaver.Core
                 // apart do not join.
                 if (Math.Abs((when - Dates.Parse(o.Date)).TotalDays) > windowDays) continue;
 
-                var shared = People(o).FirstOrDefault(mine.Contains);
+                var shared = People(o).FirstOrDefault(others.Contains);
                 if (shared == null) continue;
 
                 e.Kind = JoinKind.Subject;

@@ -87,7 +87,7 @@ namespace ThreadWeaver.Core
 
         static string ShortHash(string s)
         {
-            using (var sha = System.Security.Cryptography.SHA1.Create())
+            using (var sha = SHA1.Create())
             {
                 string h = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(s ?? ""))).Replace("-", "");
                 // The first 8 hex characters are 32 bits of the SHA-1, enough to tell a user's few
@@ -729,10 +729,9 @@ CREATE INDEX IF NOT EXISTS archive_log_conv ON archive_log(conv_key, batch);
         {
             lock (_rLock)
             {
-                ConversationRecord rec;
                 var st = _r.Prepare("SELECT conv_key, topic, first_date, last_date, participants, archived_to FROM conversations WHERE id=?", convDbId);
                 if (!st.Step()) { st.Reset(); return null; }
-                rec = new ConversationRecord
+                var rec = new ConversationRecord
                 {
                     DbId = convDbId,
                     ConversationId = st.GetText(0), Topic = st.GetText(1), FirstDate = st.GetText(2), LastDate = st.GetText(3),

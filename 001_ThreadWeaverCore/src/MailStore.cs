@@ -111,25 +111,24 @@ CREATE TABLE IF NOT EXISTS learn_sender_line(sender INTEGER NOT NULL, line INTEG
 CREATE TABLE IF NOT EXISTS learn_global_line(line INTEGER PRIMARY KEY, count INTEGER NOT NULL, senders TEXT NOT NULL);
 ");
             // The learned database was built under the old cleaner. Keeping it would clean with the wrong model.
-            string ver = db.ScalarText("SELECT value FROM meta WHERE key='schema'");
+            string storedVersion = db.ScalarText("SELECT value FROM meta WHERE key='schema'");
             // The stored version is read before the upgrades run, so the checks below compare
             // against what was on disk when the store opened.
             UpgradeToVersion2(db);
             UpgradeToVersion3(db);
             if (!HasColumn(db, "messages", "joined"))
                 db.Execute("ALTER TABLE messages ADD COLUMN joined TEXT NOT NULL DEFAULT '';");
-            int ver2 = SchemaVersion;
-            int v;
+            int diskVersion = SchemaVersion;
             // An empty store counts as current. A fresh database is never flagged for a relearn or
             // a rethread it has no mail to need.
-            if (ver != null && int.TryParse(ver, out v) && db.Scalar("SELECT COUNT(*) FROM messages") > 0)
-                ver2 = v;
+            if (storedVersion != null && int.TryParse(storedVersion, out int v) && db.Scalar("SELECT COUNT(*) FROM messages") > 0)
+                diskVersion = v;
             // Stores from before version 5 have a learned model built by the old cleaner, so the
             // whole model is rebuilt on the next relearn.
-            if (ver2 < 5) db.Run("INSERT OR REPLACE INTO meta(key, value) VALUES('relearn_needed', '1')");
+            if (diskVersion < 5) db.Run("INSERT OR REPLACE INTO meta(key, value) VALUES('relearn_needed', '1')");
             // Stores from before version 7 get their subject joins rechecked once by
             // RethreadSubjectJoins in the constructor.
-            if (ver2 < 7) db.Run("INSERT OR REPLACE INTO meta(key, value) VALUES('rethread_subject', '1')");
+            if (diskVersion < 7) db.Run("INSERT OR REPLACE INTO meta(key, value) VALUES('rethread_subject', '1')");
             // This is written last, so a store that fails part way through the upgrades still
             // records its old version.
             db.Run("INSERT OR REPLACE INTO meta(key, value) VALUES('schema', ?)", SchemaVersion.ToString());
@@ -602,13 +601,13 @@ CREATE INDEX IF NOT EXISTS conversations_account_topic ON conversations(account_
                 {
                     // Bulk senders never become the user's, even under the user's name.
                     if (!myNames.Contains(c.Item2) || found.Contains(c.Item1) || BulkDetector.FromSender(c.Item1)) continue;
-                    int total = 0, to = 0;
+                    int total = 0, toMe = 0;
                     q = _w.Prepare("SELECT to_list FROM messages WHERE from_address=?", c.Item1);
-                    while (q.Step()) { total++; if (MailAddress.Unpack(q.GetText(0)).Any(a => mine.Contains(a.Key))) to++; }
+                    while (q.Step()) { total++; if (MailAddress.Unpack(q.GetText(0)).Any(a => mine.Contains(a.Key))) toMe++; }
                     q.Reset();
                     // At least half must go to the user. With 5 messages and 3 of them to the
                     // user, 6 ≥ 5 and the address is taken.
-                    if (total >= 2 && to * 2 >= total) found.Add(c.Item1);
+                    if (total >= 2 && toMe * 2 >= total) found.Add(c.Item1);
                 }
             }
             // This runs outside the lock. SetMyAddresses opens its own batch.
@@ -938,15 +937,15 @@ CREATE INDEX IF NOT EXISTS conversations_account_topic ON conversations(account_
         private void Merge(long keep, long other)
         {
             // Splits recorded against the conversation going away now hold against the one kept.
-            var bridges = new List<long>();
+            var splitPartners = new List<long>();
             // These are the conversations the disappearing one was split from.
             var q = _w.Prepare("SELECT CASE WHEN a=? THEN b ELSE a END FROM conv_splits WHERE a=? OR b=?", other, other, other);
-            while (q.Step()) bridges.Add(q.GetLong(0));
+            while (q.Step()) splitPartners.Add(q.GetLong(0));
             q.Reset();
             _w.Run("DELETE FROM conv_splits WHERE a=? OR b=?", other, other);
             // A split between the two conversations being merged is dropped, not turned into a
             // pair with itself.
-            foreach (long c in bridges.Where(x => x != keep))
+            foreach (long c in splitPartners.Where(x => x != keep))
                 _w.Run("INSERT OR IGNORE INTO conv_splits(a, b) VALUES(?, ?)", Math.Min(keep, c), Math.Max(keep, c));
             _w.Run("UPDATE messages SET conv_id=? WHERE conv_id=?", keep, other);
             // Both summaries are dropped because neither describes the combined conversation.

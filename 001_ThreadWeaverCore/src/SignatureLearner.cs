@@ -68,10 +68,10 @@ namespace ThreadWeaver.Core
 
             // Tail lines just above a quoted or forwarded header are counted too, since that is
             // where a reply's signature sits.
-            int previous = ForwardHeader(lines.ToList());
-            if (previous > 0)
+            int headerIndex = ForwardHeader(lines.ToList());
+            if (headerIndex > 0)
             {
-                foreach (string k in lines.Take(previous).Skip(Math.Max(0, previous - TailLines)).Select(TextCleaner.LineKey))
+                foreach (string k in lines.Take(headerIndex).Skip(Math.Max(0, headerIndex - TailLines)).Select(TextCleaner.LineKey))
                 {
                     if (k.Length > 0) { signatureKeys.Add(k); }
                 }
@@ -118,7 +118,7 @@ namespace ThreadWeaver.Core
 
             List<string> lines = (strippedText ?? "").Split('\n').ToList();
             List<string> head = new List<string>();
-            List<string> removed2 = new List<string>();
+            List<string> tail = new List<string>();
 
             // Blank and boilerplate lines come off the top.
             while (lines.Count > 0 && (lines[0].Trim().Length == 0 || IsGlobalBoilerplate(TextCleaner.LineKey(lines[0]))))
@@ -127,25 +127,25 @@ namespace ThreadWeaver.Core
                 lines.RemoveAt(0);
             }
 
-            int previous = ForwardHeader(lines);
-            if (previous > 0)
+            int headerIndex = ForwardHeader(lines);
+            if (headerIndex > 0)
             {
                 // The part above the header is cleaned on its own, so the writer's signature goes
                 // before the quoted message.
-                List<string> own = lines.Take(previous).ToList();   // the text above the forwarded/quoted header
-                List<string> foreignRemoved = new List<string>();
-                StripBottom(own, foreignRemoved, who, false);
+                List<string> own = lines.Take(headerIndex).ToList();   // the text above the forwarded/quoted header
+                List<string> ownRemoved = new List<string>();
+                StripBottom(own, ownRemoved, who, false);
                 // Only used if text remains; otherwise the reply is left as it was rather than
                 // becoming empty.
                 if (own.Any(l => l.Trim().Length > 0))
                 {
-                    head.AddRange(foreignRemoved);
+                    head.AddRange(ownRemoved);
                     // A blank line is put back between the cleaned reply and the quoted part.
-                    lines = own.Concat(new[] { "" }).Concat(lines.Skip(previous)).ToList();
+                    lines = own.Concat(new[] { "" }).Concat(lines.Skip(headerIndex)).ToList();
                 }
             }
 
-            StripBottom(lines, removed2, who, true);
+            StripBottom(lines, tail, who, true);
 
             // Runs of two or more boilerplate lines are taken out wherever they sit.
             List<string> moved = new List<string>();
@@ -171,11 +171,11 @@ namespace ThreadWeaver.Core
             head.AddRange(moved);
 
             text = TextCleaner.Tidy(string.Join("\n", lines));
-            removed = TextCleaner.Tidy(string.Join("\n", head.Concat(removed2)));
+            removed = TextCleaner.Tidy(string.Join("\n", head.Concat(tail)));
 
             // An emptied message keeps its original body, unless everything removed is a strong
             // match under my alias.
-            List<string> removedLines = head.Concat(removed2).Select(TextCleaner.LineKey).Where(k => k.Length > 0).ToList();
+            List<string> removedLines = head.Concat(tail).Select(TextCleaner.LineKey).Where(k => k.Length > 0).ToList();
             if (text.Length == 0 && (who.Alias == null || removedLines.Count < 3 ||
                 !removedLines.All(k => IsStrong(k, who))))
             {
@@ -194,7 +194,7 @@ namespace ThreadWeaver.Core
         // above a known one.
         private void StripBottom(List<string> lines, List<string> removed, Who who, bool firstTimeSignOff)
         {
-            int beforeCount = -1;
+            bool signOffFound = false;
             bool seen = false;
 
             while (lines.Count > 0)
@@ -205,12 +205,10 @@ namespace ThreadWeaver.Core
 
                 bool signature = key.Length == 0 || known;
 
-                // beforeCount records that a sign-off was reached; it is only compared against -1
-                // later.
                 if (!signature && SignOff.IsMatch(line.Trim()))
                 {
                     signature = true;
-                    beforeCount = removed.Count;
+                    signOffFound = true;
                 }
 
                 // Short lines are taken only after a known line has been removed and with another
@@ -229,7 +227,7 @@ namespace ThreadWeaver.Core
 
             // No sign-off yet: look for one among the last few lines, followed by a short tail with
             // no questions in it, and take it off together with that tail.
-            if (firstTimeSignOff && beforeCount < 0)
+            if (firstTimeSignOff && !signOffFound)
             {
                 // Looks back over at most nine lines. A sign-off on the first line (i == 0) is
                 // never taken, so the whole message is not removed.
@@ -278,9 +276,9 @@ namespace ThreadWeaver.Core
         {
             if (SignOff.IsMatch(key))                { return false; }
             if (IsGlobalBoilerplate(key))           { return true; }
-            int mine = _counts.SenderLine(who.Alias, key);
+            int aliasCount = _counts.SenderLine(who.Alias, key);
             // Needs at least 8 sightings and 15% of alias messages; with 100 alias messages, 15.
-            return mine >= 8 && mine >= who.AliasTotal * 0.15;
+            return aliasCount >= 8 && aliasCount >= who.AliasTotal * 0.15;
         }
 
         private bool IsKnown(string key, Who who)

@@ -123,8 +123,7 @@ namespace ThreadWeaver.Core
 
         internal string Error()
         {
-            IntPtr p = Native.sqlite3_errmsg(_db);
-            return FromUtf8(p, -1);
+            return FromUtf8(Native.sqlite3_errmsg(_db), -1);
         }
 
         // One statement object per distinct SQL string. See Prepare above.

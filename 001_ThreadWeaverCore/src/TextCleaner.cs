@@ -49,7 +49,7 @@ namespace ThreadWeaver.Core
                 if (OriginalMessage.IsMatch(line)) { break; }
                 if (HeaderFrom.IsMatch(line) && StartsHeaderBlock(lines, i)) { break; }
                 if (line.TrimStart().StartsWith(">")) { continue; }
-                if (line.TrimStart().StartsWith("On ", System.StringComparison.Ordinal))
+                if (line.TrimStart().StartsWith("On ", StringComparison.Ordinal))
                 {
                     if (Wrote.IsMatch(line)) { continue; }
                     // Clients wrap a long attribution line, leaving "wrote:" on the next one.
