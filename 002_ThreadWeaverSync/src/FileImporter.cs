@@ -159,7 +159,7 @@ public static class FileImporter
 
     // ----- reading -----
 
-    private static IEnumerable<IncomingMessage> Read(string file, string? root, long account, CancellationToken cancel, Action failed)
+    private static IEnumerable<IncomingMessage> Read(string file, string? root, long accountId, CancellationToken cancel, Action failed)
     {
         var folder = FolderFor(file, root);
         var fileDate = File.GetLastWriteTime(file);
@@ -170,8 +170,7 @@ public static class FileImporter
             try
             {
                 // Any exception while loading an .eml counts one failure and yields nothing.
-                var msg = MimeConverter.ToIncoming(MimeMessage.Load(file), account, folder, "file:" + file, fileDate);
-                parsed = msg;
+                parsed = MimeConverter.ToIncoming(MimeMessage.Load(file), accountId, folder, "file:" + file, fileDate);
             }
             catch (Exception) { failed(); }
             if (parsed is not null)
@@ -191,7 +190,7 @@ public static class FileImporter
                 var msg = parser.ParseMessage();
                 // "mbox:<path>#<offset>" is parsed back by FullMessageFetcher.Load, so the two
                 // formats must stay in step.
-                parsed = MimeConverter.ToIncoming(msg, account, folder,
+                parsed = MimeConverter.ToIncoming(msg, accountId, folder,
                     "mbox:" + file + "#" + parser.MboxMarkerOffset, fileDate);
             }
             catch (FormatException)

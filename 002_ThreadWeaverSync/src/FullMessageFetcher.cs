@@ -97,11 +97,11 @@ public static class FullMessageFetcher
         // mbox:C:\path\file.mbox#123 — seek straight to that message's offset.
         if (sourceRef.StartsWith("mbox:", StringComparison.Ordinal))
         {
-            var hash = sourceRef.LastIndexOf('#');
+            var hashIndex = sourceRef.LastIndexOf('#');
             // The last '#' splits the reference, so "mbox:C:\a#b.mbox#4096" gives path
             // "C:\a#b.mbox" and offset 4096.
-            var path = sourceRef.Substring(5, hash - 5);
-            var offset = long.Parse(sourceRef[(hash + 1)..]);
+            var path = sourceRef.Substring(5, hashIndex - 5);
+            var offset = long.Parse(sourceRef[(hashIndex + 1)..]);
             using var stream = File.OpenRead(path);
             stream.Seek(offset, SeekOrigin.Begin);
             return new MimeParser(stream, MimeFormat.Mbox).ParseMessage();

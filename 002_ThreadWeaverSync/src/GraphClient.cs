@@ -21,7 +21,7 @@ public sealed class GraphClient
 
     private const int MaxAttempts = 6;
     private readonly HttpClient _http;
-    private readonly Func<CancellationToken, Task<string>> _token;
+    private readonly Func<CancellationToken, Task<string>> _getToken;
 
     /// <summary>
     /// Replaceable so retry waits can be skipped or recorded.
@@ -31,7 +31,7 @@ public sealed class GraphClient
     public GraphClient(HttpClient http, Func<CancellationToken, Task<string>> token)
     {
         _http = http;
-        _token = token;
+        _getToken = token;
     }
 
     /// <summary>
@@ -78,7 +78,7 @@ public sealed class GraphClient
             var request = new HttpRequestMessage(method ?? HttpMethod.Get, url);
             if (json is not null)
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await _token(cancel));
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await _getToken(cancel));
             // Immutable ids are always asked for, so message ids survive moves between folders. A
             // caller's preference is appended after a comma.
             var preferences = "IdType=\"ImmutableId\"" + (string.IsNullOrEmpty(prefer) ? "" : ", " + prefer);

@@ -48,7 +48,7 @@ public static class GraphSyncer
         var skip = new HashSet<string>();
 
         // The folders whose role is recorded, by id.
-        var role = new Dictionary<string, string>();
+        var roleById = new Dictionary<string, string>();
 
         // Each well-known name costs one request; a name missing on this mailbox yields null and
         // is neither skipped nor given a role.
@@ -58,14 +58,14 @@ public static class GraphSyncer
             if (id == null) continue;
             // A role name is never also a skipped name, so a folder gets a role or is skipped, not
             // both.
-            if (Roles.Contains(name)) role[id] = name;
+            if (Roles.Contains(name)) roleById[id] = name;
             else skip.Add(id);
         }
 
         var folders = await FoldersAsync(g, skip, cancel);
 
         // The inbox first, then sent items, then the archive, then every other folder.
-        folders = folders.OrderBy(f => role.TryGetValue(f.Id, out var r)
+        folders = folders.OrderBy(f => roleById.TryGetValue(f.Id, out var r)
             ? r == "inbox" ? 0 : r == "sentitems" ? 1 : 2 : 3).ToList();
 
         foreach (var f in folders)
@@ -73,14 +73,14 @@ public static class GraphSyncer
             cancel.ThrowIfCancellationRequested();
             // Folders with no recorded role are stored with an empty role string.
             await SyncFolderAsync(store, accountId, g, f,
-                role.TryGetValue(f.Id, out var r) ? r : "", result, progress, cancel);
+                roleById.TryGetValue(f.Id, out var r) ? r : "", result, progress, cancel);
             result.Folders++;
         }
 
         // After a large sync the store is optimised and re-cleaned once, at the end.
-        if (result.Added >= BatchSize)
+        if (result.Added >= TidyThreshold)
         {
-            // Tidying runs only when at least BatchSize messages were added in this sync, so small
+            // Tidying runs only when at least TidyThreshold messages were added in this sync, so small
             // incremental runs skip it. Example: 499 added skips it, 500 runs it.
             progress?.Report(new ImportProgress { Stage = "Tidying up", Done = result.Read, Added = result.Added });
             store.Optimise();
@@ -165,7 +165,7 @@ public static class GraphSyncer
     }
 
     /// <summary>The number of added messages after which the store is tidied up.</summary>
-    private const int BatchSize = 500;
+    private const int TidyThreshold = 500;
 
     /// <summary>The message's full MIME content.</summary>
     public static async Task<MimeKit.MimeMessage> FetchAsync(GraphClient g, string sourceRef, CancellationToken cancel)
@@ -196,8 +196,8 @@ public static class GraphSyncer
         // sync.
         try
         {
-            using var c = await g.GetJsonAsync($"/me/mailFolders/{name}?$select=id", null, cancel);
-            return Str(c.RootElement, "id");
+            using var doc = await g.GetJsonAsync($"/me/mailFolders/{name}?$select=id", null, cancel);
+            return Str(doc.RootElement, "id");
         }
         catch (GraphException e) when (e.Status == HttpStatusCode.NotFound || e.Status == HttpStatusCode.BadRequest)
         {
@@ -275,7 +275,7 @@ public static class GraphSyncer
         }
         // Bodies are capped at 30000 characters; longer text is cut, and the full original stays
         // reachable through FetchAsync.
-        if (text.Length > 30000) text = text[..30000];
+        if (text.Length > MimeConverter.MaxBodyChars) text = text[..MimeConverter.MaxBodyChars];
 
         // When "from" is absent or has no address, the sender is used; both missing leaves From
         // null.

@@ -23,15 +23,15 @@ public static class HtmlText
     {
         var text = new StringBuilder();
         var tokenizer = new HtmlTokenizer(new StringReader(html ?? ""));
-        int hidden = 0;
+        int hiddenDepth = 0;
         while (tokenizer.ReadNextToken(out var token))
         {
             if (token is HtmlTagToken tag)
             {
-                if (Hidden.Contains(tag.Id) && !tag.IsEmptyElement) hidden = Math.Max(0, hidden + (tag.IsEndTag ? -1 : 1));
+                if (Hidden.Contains(tag.Id) && !tag.IsEmptyElement) hiddenDepth = Math.Max(0, hiddenDepth + (tag.IsEndTag ? -1 : 1));
                 else if (tag.Id == HtmlTagId.Br || (Blocks.Contains(tag.Id) && !AtLineStart(text))) text.Append('\n');
             }
-            else if (token is HtmlDataToken data && hidden == 0)
+            else if (token is HtmlDataToken data && hiddenDepth == 0)
             {
                 var words = Regex.Replace(data.Data, @"\s+", " ");
                 text.Append(AtLineStart(text) ? words.TrimStart() : words);

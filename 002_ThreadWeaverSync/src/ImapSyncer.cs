@@ -304,7 +304,7 @@ public static class ImapSyncer
             body = part.IsHtml ? HtmlText.ToPlain(part.Text) : part.Text;
         // The body is capped by length in characters, counted after any HTML has been converted to
         // plain text.
-        if (body.Length > 30000) body = body[..30000];
+        if (body.Length > MimeConverter.MaxBodyChars) body = body[..MimeConverter.MaxBodyChars];
 
         var attachments = sum.Attachments.Select(a =>
             a.FileName ?? a.ContentType?.Name ?? "attachment").ToList();

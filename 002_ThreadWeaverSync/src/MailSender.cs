@@ -66,7 +66,7 @@ public static class MailSender {
                 var sent = SentFolder(imap, cancel);
                 // The copy is flagged Seen so it does not show as unread in the user's own Sent
                 // folder.
-                if (sent != null) sent.Append(message, MailKit.MessageFlags.Seen, cancel);
+                if (sent != null) sent.Append(message, MessageFlags.Seen, cancel);
                 imap.Disconnect(true, cancel);
             }
         } catch (Exception) {
@@ -84,9 +84,9 @@ public static class MailSender {
     private static IMailFolder SentFolder(ImapClient imap, CancellationToken cancel) {
         // GetFolder(SpecialFolder.Sent) only works when the server advertises SPECIAL-USE or
         // XLIST; any error there falls through to the name search.
-        if ((imap.Capabilities & (MailKit.Net.Imap.ImapCapabilities.SpecialUse | MailKit.Net.Imap.ImapCapabilities.XList)) != 0) {
+        if ((imap.Capabilities & (ImapCapabilities.SpecialUse | ImapCapabilities.XList)) != 0) {
             try {
-                var folder = imap.GetFolder(MailKit.SpecialFolder.Sent);
+                var folder = imap.GetFolder(SpecialFolder.Sent);
                 if (folder != null) return folder;
             } catch (Exception) { }
         }

@@ -59,10 +59,10 @@ public static class MimeConverter {
     public static string ThreadId(MimeMessage message) {
         var thrid = message.Headers["X-GM-THRID"];
         if (!string.IsNullOrWhiteSpace(thrid)) return "gm:" + thrid.Trim();
-        var ti = message.Headers["Thread-Index"];
-        if (!string.IsNullOrWhiteSpace(ti)) {
+        var threadIndex = message.Headers["Thread-Index"];
+        if (!string.IsNullOrWhiteSpace(threadIndex)) {
             try {
-                var bytes = Convert.FromBase64String(ti.Trim());
+                var bytes = Convert.FromBase64String(threadIndex.Trim());
                 // Only the first 22 decoded bytes are kept, so replies whose header grows with
                 // extra blocks still share the same "ti:" id; shorter or invalid values give no
                 // id.

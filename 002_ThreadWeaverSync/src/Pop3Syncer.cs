@@ -22,7 +22,7 @@ public static class Pop3Syncer {
 
     // Downloads the whole mailbox the first time, then only messages with unseen
     // UIDs afterwards. Returns the same shape as an IMAP sync.
-    public static SyncResult Sync(ThreadWeaver.Core.MailStore store, long accountId, ServerSettings s, string password,
+    public static SyncResult Sync(MailStore store, long accountId, ServerSettings s, string password,
         IProgress<ImportProgress> progress, CancellationToken cancel) {
         var result = new SyncResult { Folders = 1 };
         using (var pop = s.ConnectPop3(password, cancel)) {

@@ -70,7 +70,7 @@ public static class PstImporter
         return MimeMessage.Load(Path.Combine(Extract(pst), sourceRef[(bar + 1)..]));
     }
 
-    private static IEnumerable<IncomingMessage> Read(List<string> files, string folder, string pst, long account, Action failed)
+    private static IEnumerable<IncomingMessage> Read(List<string> files, string folder, string pst, long accountId, Action failed)
     {
         var fallbackDate = File.GetLastWriteTime(pst);
         foreach (var file in files)
@@ -79,7 +79,7 @@ public static class PstImporter
             IncomingMessage? parsed = null;
             try
             {
-                parsed = MimeConverter.ToIncoming(MimeMessage.Load(file), account, FolderFor(relative), "pst:" + pst + "|" + relative, fallbackDate);
+                parsed = MimeConverter.ToIncoming(MimeMessage.Load(file), accountId, FolderFor(relative), "pst:" + pst + "|" + relative, fallbackDate);
             }
             catch (Exception) { failed(); }
             if (parsed is not null)
