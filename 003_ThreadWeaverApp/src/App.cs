@@ -57,8 +57,8 @@ public class App : Avalonia.Application
         if (Arg(args, "--search") is { } term)
             vm.SearchText = term;
 
-        if (Arg(args, "--open") is { } address)
-            vm.OpenTopic(address);
+        if (Arg(args, "--open") is { } topic)
+            vm.OpenTopic(topic);
 
         // Turn on inspection for the selected conversation.
         if (Has(args, "--inspect") && vm.SelectedConversation is { } inspected)

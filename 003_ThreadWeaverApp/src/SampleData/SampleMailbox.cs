@@ -11,9 +11,6 @@ namespace ThreadWeaver.App.SampleData;
 /// </summary>
 public static class SampleMailbox
 {
-    /// <summary>
-    /// Unused; Body writes this same sentence inline.
-    /// </summary>
     private const string Banner = "CAUTION: This email originated from outside of the organisation.";
 
     public static void Write(string folder)
@@ -135,7 +132,7 @@ public static class SampleMailbox
         if (signature.StartsWith("CAUTION:", StringComparison.Ordinal))
         {
             int cut = signature.IndexOf('\n');
-            banner = "CAUTION: This email originated from outside of the organisation.\n\n";
+            banner = Banner + "\n\n";
             signature = cut < 0 ? "" : signature[cut..].Trim();
         }
 

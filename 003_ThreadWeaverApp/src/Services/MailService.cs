@@ -85,13 +85,10 @@ public sealed class MailService : IDisposable
         var clientId = GraphClientId;
         var signIn = await Auth(clientId).SignInAsync(loginHint: loginHint, cancel);
 
-        GraphProfile me;
-        {
-            var token = signIn.AccessToken;
-            // The account isn't recorded yet, so this one call uses the sign-in's own token
-            // directly instead of going through a stored home account ID.
-            me = await GraphSyncer.ProfileAsync(new GraphClient(Http, _ => Task.FromResult(token)), cancel);
-        }
+        var token = signIn.AccessToken;
+        // The account isn't recorded yet, so this one call uses the sign-in's own token
+        // directly instead of going through a stored home account ID.
+        var me = await GraphSyncer.ProfileAsync(new GraphClient(Http, _ => Task.FromResult(token)), cancel);
         var settings = new GraphAccountSettings
         {
             ClientId = clientId,

@@ -57,12 +57,12 @@ public sealed partial class AddAccountViewModel : ObservableObject
         // and this line then restores the saved value.
         Port = s.Port;
         UserName = s.UserName;
-        s.Outgoing(out var sHost, out var sPort, out var sSecurity);
-        SmtpHost = sHost;
-        SmtpSecurityIndex = Index(sSecurity);
+        s.Outgoing(out var smtpHost, out var smtpPort, out var smtpSecurity);
+        SmtpHost = smtpHost;
+        SmtpSecurityIndex = Index(smtpSecurity);
         // Same ordering as the incoming side: SmtpSecurityIndex may swap in a default port, so the
         // saved SmtpPort is written last.
-        SmtpPort = sPort;
+        SmtpPort = smtpPort;
     }
 
     public string Kind { get; }
@@ -257,11 +257,10 @@ public sealed partial class AddAccountViewModel : ObservableObject
         if (!Check()) return;
         await Work("Connecting…", async () =>
         {
-            var id = IsEditing
+            AddedAccountId = IsEditing
                 ? await _mail.UpdateServerAccountAsync(_editingId, Settings(),
                       string.IsNullOrEmpty(Password) ? null : Password, CancellationToken.None)
                 : await _mail.AddServerAccountAsync(Settings(), Password, CancellationToken.None);
-            AddedAccountId = id;
             // Raised only on success. A thrown exception skips this line, so the dialog stays open
             // and shows the error.
             Finished?.Invoke(this, EventArgs.Empty);

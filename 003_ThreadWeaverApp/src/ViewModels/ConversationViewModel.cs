@@ -32,15 +32,15 @@ public sealed partial class ConversationViewModel : ObservableObject
 		Topic = detail.Topic;
 		Code = detail.Code;
 
-		var with = Grouping.Split(detail.GroupKey);
+		var others = Grouping.Split(detail.GroupKey);
 		var cc = detail.Messages.SelectMany(m => new[] { m.From }.Concat(m.To).Concat(m.Cc))
-			.Select(a => a.Key).Where(k => k.Length > 0 && !with.Contains(k) && !people.IsMe(k)).Distinct().ToList();
-		var with_part = with.Count == 0 ? "Notes to self"
-			: string.Join(", ", with.Select(people.Name));
+			.Select(a => a.Key).Where(k => k.Length > 0 && !others.Contains(k) && !people.IsMe(k)).Distinct().ToList();
+		var peopleText = others.Count == 0 ? "Notes to self"
+			: string.Join(", ", others.Select(people.Name));
 		if (cc.Count > 0)
-			with_part += " · cc " + string.Join(", ", cc.Take(4).Select(people.Name)) + (cc.Count > 4 ? " +" + (cc.Count - 4) : "");
+			peopleText += " · cc " + string.Join(", ", cc.Take(4).Select(people.Name)) + (cc.Count > 4 ? " +" + (cc.Count - 4) : "");
 		var n = detail.Messages.Count;
-		MetaText = with_part + " · " + (n == 1 ? "1 email" : n + " emails")
+		MetaText = peopleText + " · " + (n == 1 ? "1 email" : n + " emails")
 			+ (people.ShowAccounts ? " · " + people.AccountName(detail.AccountId) : "");
 		AttachmentEmails = detail.Messages.Count(m => m.HasAttachments);
 		// Every folder these emails were filed in — so a conversation moved into another folder
@@ -53,7 +53,7 @@ public sealed partial class ConversationViewModel : ObservableObject
 			.ToList();
 
 		// More than one other party, or anyone on cc, means bubbles show who each email came from.
-		var manyGroups = with.Count > 1 || cc.Count > 0;
+		var showFullNames = others.Count > 1 || cc.Count > 0;
 		var lastDay = DateTime.MinValue;
 		foreach (var m in detail.Messages)
 		{
@@ -64,7 +64,7 @@ public sealed partial class ConversationViewModel : ObservableObject
 				lastDay = m.DateValue.Date;
 				Items.Add(new DateSeparatorViewModel(DisplayDates.Day(lastDay)));
 			}
-			Items.Add(new MessageBubbleViewModel(m, detail.Code, people, manyGroups, mail)
+			Items.Add(new MessageBubbleViewModel(m, detail.Code, people, showFullNames, mail)
 			{
 				CanSplit = m != detail.Messages[0],
 				SplitCommand = new RelayCommand(() => _host?.Split(detail.Id, m.Id)),

@@ -47,7 +47,7 @@ public sealed class InspectorViewModel
             .ToList();
 
         var linked  = inspection.Emails.Count(e => e.Kind == JoinKind.Linked);
-        var subject = inspection.Emails.Count(e => e.Kind == JoinKind.SubjectOnly);
+        var subjectOnly = inspection.Emails.Count(e => e.Kind == JoinKind.SubjectOnly);
         var forced  = inspection.Emails.Count(e => e.Kind == JoinKind.Forced);
         // Anything whose kind is First is left out of these counts, which is why the tally reads
         // "the first, then …".
@@ -55,7 +55,7 @@ public sealed class InspectorViewModel
 
         var parts = new List<string>();
         if (linked > 0)  parts.Add(linked  + " linked by replies or thread");
-        if (subject > 0) parts.Add(subject + " by subject only");
+        if (subjectOnly > 0) parts.Add(subjectOnly + " by subject only");
         if (forced > 0)  parts.Add(forced  + " merged by you");
         if (orphan > 0)  parts.Add(orphan  + " with no link");
         var n = inspection.Emails.Count;
@@ -68,7 +68,7 @@ public sealed class InspectorViewModel
 
         // Joins by subject alone or with no link at all are the ones that might be wrong; linked
         // and user-merged joins don't raise this.
-        HasWeakLinks = subject + orphan > 0;
+        HasWeakLinks = subjectOnly + orphan > 0;
     }
 
     public bool HasNotes => Notes.Count > 0;

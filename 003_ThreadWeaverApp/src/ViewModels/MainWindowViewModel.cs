@@ -18,7 +18,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IConversatio
     private readonly DispatcherTimer _searchDelay;
     private readonly DispatcherTimer _syncTimer;
     private PeopleLookup? _people;
-    private long _open;
+    private long _openId;
     private bool _rebuilding;
 
     public MainWindowViewModel() : this(new MailService(Path.Combine(Path.GetTempPath(), "ThreadWeaver-design"))) { }
@@ -213,14 +213,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IConversatio
         _peopleVersion = -1;
         // If the open conversation no longer loads, for example after a merge or delete, the
         // reading pane is cleared instead of being left on it.
-        if (_open != 0 && Mail.Store.LoadConversation(_open) is null)
+        if (_openId != 0 && Mail.Store.LoadConversation(_openId) is null)
         {
-            _open = 0;
+            _openId = 0;
             SelectedConversation = null;
         }
         // After a merge or a cleanup, re-select the surviving conversation rather than leaving
         // the reading pane pointing at one that no longer exists.
-        else if (_open != 0) OpenConversation(_open);
+        else if (_openId != 0) OpenConversation(_openId);
 
         Rebuild();
     }
@@ -230,7 +230,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IConversatio
     public void OpenConversation(long id)
     {
         var detail = Mail.Store.LoadConversation(id);
-        _open = detail is null ? 0 : id;
+        _openId = detail is null ? 0 : id;
         SelectedConversation = detail is null ? null : new ConversationViewModel(detail, People(), Mail, this);
     }
 
@@ -287,9 +287,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IConversatio
         try
         {
             Mail.Store.MergeConversations(sourceId, targetId);
-            // The source conversation no longer exists after a merge. Moving _open first lets
+            // The source conversation no longer exists after a merge. Moving _openId first lets
             // Refresh re-select the target instead of clearing the pane.
-            if (_open == sourceId) _open = targetId;
+            if (_openId == sourceId) _openId = targetId;
             Refresh();
             OpenConversation(targetId);
             StatusText = "Merged.";
@@ -310,7 +310,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IConversatio
         Rebuild();
         // A second rebuild is needed because the first one may have replaced the row object.
         // Expanding the fresh row is what makes its conversations appear.
-        if (_rows.TryGetValue(personKey, out var row2)) row2.IsExpanded = true;
+        if (_rows.TryGetValue(personKey, out var freshRow)) freshRow.IsExpanded = true;
         Rebuild();
         OpenConversation(match.Id);
         SelectedSidebarItem = SidebarItems.OfType<ConversationRowViewModel>().FirstOrDefault(c => c.Id == match.Id);
@@ -399,9 +399,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IConversatio
                         person.IsSearchResult = true;
                         branch.Add(person);
                         accountPeople++;
-                        foreach (var vm in group.OrderByDescending(h => h.LastDate, StringComparer.Ordinal))
+                        foreach (var header in group.OrderByDescending(h => h.LastDate, StringComparer.Ordinal))
                         {
-                            branch.Add(new ConversationRowViewModel(vm, person, people));
+                            branch.Add(new ConversationRowViewModel(header, person, people));
                             totalConversations++;
                         }
                     }
@@ -418,8 +418,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IConversatio
                         accountPeople++;
                         totalConversations += item.ConversationCount;
                         if (person.IsExpanded)
-                            foreach (var vm in Mail.Store.ConversationsInGroup(item.AccountId, item.Key))
-                                branch.Add(new ConversationRowViewModel(vm, person, people));
+                            foreach (var header in Mail.Store.ConversationsInGroup(item.AccountId, item.Key))
+                                branch.Add(new ConversationRowViewModel(header, person, people));
                     }
                 }
 
@@ -472,7 +472,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IConversatio
 
             SidebarItems.Clear();
             foreach (var item in tree) SidebarItems.Add(item);
-            SelectedSidebarItem = SidebarItems.OfType<ConversationRowViewModel>().FirstOrDefault(c => c.Id == _open);
+            SelectedSidebarItem = SidebarItems.OfType<ConversationRowViewModel>().FirstOrDefault(c => c.Id == _openId);
 
             // HasMail is updated only outside a search, so a search with no hits does not switch
             // the view to the welcome screen.

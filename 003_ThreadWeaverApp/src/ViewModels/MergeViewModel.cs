@@ -56,12 +56,12 @@ public sealed class MergeChoice
     public MergeChoice(ConversationHeader h, PeopleLookup people)
     {
         Header = h;
-        var nameParts = Grouping.Split(h.GroupKey);
+        var others = Grouping.Split(h.GroupKey);
         // A conversation with no other participants in its group key is shown as notes to self
         // rather than an empty name list.
-        var who = nameParts.Count == 0
+        var who = others.Count == 0
             ? "Notes to self"
-            : string.Join(", ", nameParts.Select(people.Name));
+            : string.Join(", ", others.Select(people.Name));
         // Singular wording only for exactly one email; zero and other counts read as "N emails".
         Detail = $"{who} · {(h.MessageCount == 1 ? "1 email" : h.MessageCount + " emails")} · {DisplayDates.Short(h.LastDateValue)}";
     }

@@ -123,8 +123,7 @@ public sealed partial class NewConversationViewModel : ObservableObject
             // "Sent" while the message is fetched back.
             var progress = new Progress<ImportProgress>(p =>
                 Status = $"Sent. Fetching it back: {p.Stage.ToLowerInvariant()}…");
-            long id = await _mail.SendNewAsync(account.Id, recipients, Subject.Trim(), Body.Trim(), progress);
-            CreatedConversationId = id;
+            CreatedConversationId = await _mail.SendNewAsync(account.Id, recipients, Subject.Trim(), Body.Trim(), progress);
             SentFromAccountId = account.Id;
             // Ids are set before raising Finished so handlers can read the new conversation.
             Finished?.Invoke(this, EventArgs.Empty);

@@ -65,11 +65,11 @@ public sealed class ConnectedAccountViewModel
         Id = a.Id;
         Name = a.Name;
         // Unknown kinds are shown by their raw kind string.
-        var what = a.Kind == "file" ? "Imported files" : a.Kind == "pst" ? "Outlook data file" :
+        var kindLabel = a.Kind == "file" ? "Imported files" : a.Kind == "pst" ? "Outlook data file" :
                 a.Kind == "imap" ? "IMAP" : a.Kind == "pop3" ? "POP3" : a.Kind == "graph" ? "Microsoft" : a.Kind;
         // Invariant culture keeps the thousands separator fixed, e.g. 12345 shows as "12,345"; the
         // address part is left out when empty.
-        Detail = $"{what} · {a.MessageCount.ToString("N0", CultureInfo.InvariantCulture)} emails" +
+        Detail = $"{kindLabel} · {a.MessageCount.ToString("N0", CultureInfo.InvariantCulture)} emails" +
                  (string.IsNullOrEmpty(a.Address) ? "" : " · " + a.Address);
         RemoveCommand = new RelayCommand(() => remove(this));
     }

@@ -8,7 +8,7 @@ using Avalonia.Media;
 using ThreadWeaver.App.ViewModels;
 
 namespace ThreadWeaver.App.Views {
-    public partial class MainWindow : global::Avalonia.Controls.Window {
+    public partial class MainWindow : Window {
         
         private async void OnCopyMessageClick(object? sender, RoutedEventArgs e) {
             await CopyText((sender as Control)?.DataContext as MessageBubbleViewModel);
@@ -75,12 +75,12 @@ namespace ThreadWeaver.App.Views {
             title.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
             texts.Children.Add(title);
             
-            var when = new TextBlock {
+            var subtitle = new TextBlock {
                 FontSize = 11.5
             };
-            when.Classes.Add("muted");
-            when.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
-            texts.Children.Add(when);
+            subtitle.Classes.Add("muted");
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            texts.Children.Add(subtitle);
             
             var chevrons = new Panel {
                 VerticalAlignment = VerticalAlignment.Center

@@ -587,15 +587,15 @@ public partial class MainWindow : Window
         ToolTip.SetTip(sendButton, "Send (Ctrl+Enter)");
         composer.Children.Add(sendButton);
 
-        var replyFrom = new TextBlock
+        var composeHint = new TextBlock
         {
             FontSize = 11.5,
             TextTrimming = TextTrimming.CharacterEllipsis,
             Margin = new Thickness(6, 0, 6, 0)
         };
-        BindTo(replyFrom, TextBlock.TextProperty, "ComposeHint");
-        replyFrom.Classes.Add("muted");
-        stack.Children.Add(replyFrom);
+        BindTo(composeHint, TextBlock.TextProperty, "ComposeHint");
+        composeHint.Classes.Add("muted");
+        stack.Children.Add(composeHint);
 
         var sendStatus = new Panel { Margin = new Thickness(6, 0, 6, 0) };
         BindTo(sendStatus, IsVisibleProperty, "HasSendStatus");

@@ -15,8 +15,8 @@ namespace ThreadWeaver.App.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds one thread header. No binding here names a source, so each one resolves against the
-    /// DataContext the header receives, expected to be the thread's view model.
+    /// Builds one person row. No binding here names a source, so each one resolves against the
+    /// DataContext the row receives, expected to be the person's view model.
     /// </summary>
     private Control BuildPersonRow()
     {
@@ -75,21 +75,21 @@ public partial class MainWindow : Window
         };
         Grid.SetColumn(textPanel, 1);
 
-        // Ellipsis trimming keeps a long subject inside the star column instead of crowding the
+        // Ellipsis trimming keeps a long name inside the star column instead of crowding the
         // status column.
-        var subjectBlock = new TextBlock
+        var nameBlock = new TextBlock
         {
             FontSize = 14.5,
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        subjectBlock.Bind(TextBlock.TextProperty, new Binding("Name"));
-        textPanel.Children.Add(subjectBlock);
+        nameBlock.Bind(TextBlock.TextProperty, new Binding("Name"));
+        textPanel.Children.Add(nameBlock);
 
-        var participantsBlock = new TextBlock { FontSize = 12 };
-        participantsBlock.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
-        participantsBlock.Classes.Add("muted");
-        textPanel.Children.Add(participantsBlock);
+        var subtitleBlock = new TextBlock { FontSize = 12 };
+        subtitleBlock.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitleBlock.Classes.Add("muted");
+        textPanel.Children.Add(subtitleBlock);
 
         grid.Children.Add(textPanel);
 

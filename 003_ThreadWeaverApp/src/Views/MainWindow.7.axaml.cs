@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 using Avalonia.VisualTree;
 using ThreadWeaver.App.ViewModels;
 
@@ -205,13 +204,12 @@ public partial class MainWindow : Window
             },
         });
 
-        // The error colour is a fixed ARGB value (alpha FF, fully opaque), so unlike the labels it
-        // does not follow the theme.
+        // The error colour is fixed, so unlike the labels it does not follow the theme.
         root.Children.Add(new TextBlock
         {
             [!TextBlock.TextProperty] = new Binding("ErrorText"),
             [!Visual.IsVisibleProperty] = new Binding("HasError"),
-            Foreground = new ImmutableSolidColorBrush(0xFFE5484D),
+            Foreground = ErrorBrush,
             FontSize = 11.5,
             TextWrapping = TextWrapping.Wrap,
             [!Layoutable.HorizontalAlignmentProperty] = new Binding("Alignment"),

@@ -16,10 +16,8 @@ public partial class MainWindow : Window
 {
     public MainWindow()
     {
-        InitializeComponent();
+        BuildLayout();
     }
-
-    private void InitializeComponent() => BuildLayout();
 
     private MainWindowViewModel Vm => (MainWindowViewModel)DataContext!;
 
@@ -172,7 +170,7 @@ public partial class MainWindow : Window
                 target.Close();
             }
 
-            base.Close();
+            Close();
         });
     }
 }

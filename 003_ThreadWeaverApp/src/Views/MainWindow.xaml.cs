@@ -104,5 +104,5 @@ public partial class MainWindow : Window
 
     // The grid header/date row splitter: drag down to reveal more date headers,
     // drag up to reveal more list; tap to reset.
-    private double _spliterStartOffset;
+    private double _splitterStartOffset;
 }

@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using ThreadWeaver.App.ViewModels;
@@ -128,7 +129,7 @@ public partial class SettingsWindow : Window
         }
     }
 
-    private async void OnAddAccountClick(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnAddAccountClick(object? sender, RoutedEventArgs e)
     {
         // The clicked control inherits the row's item as its DataContext; a click from anything
         // not bound to an account kind does nothing.
@@ -151,7 +152,7 @@ public partial class SettingsWindow : Window
         Close();
     }
 
-    private async void OnEditAccountClick(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnEditAccountClick(object? sender, RoutedEventArgs e)
     {
         if ((sender as Control)?.DataContext is not ConnectedAccountViewModel account) return;
         // The dialog is awaited so the settings window stays behind it until it closes; the id it

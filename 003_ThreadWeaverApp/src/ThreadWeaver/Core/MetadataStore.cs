@@ -49,11 +49,10 @@ public class MetadataStore
 
         // A missing file gives an empty store, but malformed JSON throws from Deserialize. A
         // literal "null" document becomes an empty store.
-        string json = File.ReadAllText(path);
-        var model = JsonSerializer.Deserialize<MetadataStore>(json) ?? new MetadataStore();
-        model.LoadedPath = Path.GetFullPath(path);
+        var store = JsonSerializer.Deserialize<MetadataStore>(File.ReadAllText(path)) ?? new MetadataStore();
+        store.LoadedPath = Path.GetFullPath(path);
 
-        return model;
+        return store;
     }
 
     /// ====================================================================
