@@ -20,7 +20,7 @@ public partial class MainWindow : Window
     // Empty host panel for the avatar stack.
     private static Panel BuildAvatarsPanel() => new Panel();
 
-    // Round account avatar: ring border with centred initials.
+    // Round avatar: ring border with centred initials.
     private static readonly FuncDataTemplate<object> AvatarTemplate = new((_, _) => BuildAvatar());
 
     private void OnThemeChanged(object? sender, EventArgs e)

@@ -37,7 +37,7 @@ public partial class MainWindow : Window
 
         // Both labels sit in one Panel and overlap; IsMe and IsOther decide which one shows. The
         // own-sender label takes its colour from a resource, the other from the per-message
-        // SenderBrush.
+        // LabelBrush.
         root.Children.Add(new Panel
         {
             [!Layoutable.HorizontalAlignmentProperty] = new Binding("Alignment"),
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
         // captured at build time.
         paperclip.Bind(TemplatedControl.ForegroundProperty, paperclip.GetResourceObservable("TwTextMuted"));
 
-        // AttachmentDock places the attachment column on either side of the bubble inside the
+        // ClipDock places the attachment column on either side of the bubble inside the
         // DockPanel below. MaxWidth 170 keeps long file names from squeezing the 660-wide message.
         var attachments = new StackPanel
         {

@@ -18,7 +18,7 @@ public partial class MainWindow : Window
     // Header row of the newsletters & notifications group: an icon badge, the
     // title with a summary line, and a chevron that shows whether the group is
     // expanded.
-    public static readonly FuncDataTemplate<object> NewsletterGroupHeaderTemplate =
+    public static readonly FuncDataTemplate<object> NewsletterRowTemplate =
         new((_, _) => BuildNewsletterRow());
 
     private static Control BuildNewsletterRow()
