@@ -109,9 +109,10 @@ public static class PstImporter
         var work = folder + ".part";
         if (Directory.Exists(work)) Directory.Delete(work, true);
         Directory.CreateDirectory(work);
-        // Emails only (-te), one .eml each (-e), bodies in UTF-8 (-8), no RTF copies of them (-b).
+        // Emails only (-te), one .eml each (-e), bodies in UTF-8 (-8), no RTF copies of them (-b),
+        // in one process (-j 0): readpst's parallel jobs now and then leave an email out.
         var start = new ProcessStartInfo("readpst") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (var a in new[] { "-e", "-8", "-b", "-q", "-te", "-o", work, pst }) start.ArgumentList.Add(a);
+        foreach (var a in new[] { "-e", "-8", "-b", "-q", "-j", "0", "-te", "-o", work, pst }) start.ArgumentList.Add(a);
         Process process;
         try { process = Process.Start(start)!; }
         catch (Win32Exception) { throw new InvalidOperationException("Reading Outlook .pst files needs readpst (Debian and Ubuntu: apt-get install pst-utils)."); }
